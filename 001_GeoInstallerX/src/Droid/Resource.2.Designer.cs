@@ -1,0 +1,32 @@
+#pragma warning disable 1591
+
+
+[assembly: global::Android.Runtime.ResourceDesignerAttribute("GeoInstallerX.Droid.Resource", IsApplication=true)]
+
+namespace GeoInstallerX.Droid
+{
+	
+	
+	/// <summary>
+	///  Resource class contains resource information of the generated application.
+	/// </summary>
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.1.0.5")]
+	public partial class Resource
+	{
+		
+		
+		
+		public partial class Style
+		{
+			static Style()
+			{
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+
+			private Style()
+			{
+			}
+		}
+	}
+}
+#pragma warning restore 1591
