@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 using Newtonsoft.Json;
 
-using LANLAVIO.DataCore.Client.Serialisation.Serialisers;
+using static LANLAVIO.DataCore.Client.Serialisation.Serialisers;
 using LANLAVIO.DataCore.Resources;
 
 namespace LANLAVIO.DataCore.Client

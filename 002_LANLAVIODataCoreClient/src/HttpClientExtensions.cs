@@ -4,7 +4,7 @@ using System.Net.Http.Headers;
 
 using Newtonsoft.Json;
 
-using LANLAVIO.DataCore.Client.Serialisation.Serialisers;
+using static LANLAVIO.DataCore.Client.Serialisation.Serialisers;
 using LANLAVIO.DataCore.Resources;
 using System.Threading.Tasks;
 

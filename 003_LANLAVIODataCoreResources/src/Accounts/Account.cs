@@ -1,4 +1,4 @@
-namespace LANLAVIO.DataCore.Resources.Deployment
+namespace LANLAVIO.DataCore.Resources.Accounts
 {
   public class Account
   {
