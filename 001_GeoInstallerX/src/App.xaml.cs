@@ -38,6 +38,10 @@ namespace GeoInstallerX
             // creation are also reported.
             System.Threading.Tasks.TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
 
+            // Device and version details for the login header and the app information page
+            Credentials.deviceId = Environment.MachineName;
+            Credentials.appVersionNumber = AppVersion.VersionString;
+
             // Localisation
             Localise.Initialise(null);
 
@@ -108,12 +112,12 @@ namespace GeoInstallerX
         // Task Exceptions are thrown when Dotnet runtime realises that it is unobserved and it's forever marked as can not be handled
         void TaskScheduler_UnobservedTaskException(object sender, System.Threading.Tasks.UnobservedTaskExceptionEventArgs args)
         {
-            LibraryErrorLog.GenerateCrashReport(Credentials.username, Credentials.usernameId.ToString(), Credentials.appVersionNumber, args);
+            LibraryErrorLog.GenerateCrashReport(Credentials.username, Credentials.appVersionNumber, Credentials.usernameId.ToString(), args);
         }
 
         void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs args)
         {
-            LibraryErrorLog.GenerateCrashReport(Credentials.username, Credentials.usernameId.ToString(), Credentials.appVersionNumber, args);
+            LibraryErrorLog.GenerateCrashReport(Credentials.username, Credentials.appVersionNumber, Credentials.usernameId.ToString(), args);
         }
 
         protected override void OnStart()

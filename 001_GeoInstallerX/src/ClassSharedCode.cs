@@ -8,7 +8,6 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
-using Android.Media;
 using GeoInstallerX.Models;
 using GeoInstallerX.Services.Http;
 using GeoInstallerX.Services.Photo;
@@ -539,12 +538,13 @@ namespace GeoInstallerX
                 string urlBase;
                 string urlLocation;
                 string key;
+                string geocoderBase = Environment.GetEnvironmentVariable("GEOX_GEOCODER_URL")?.TrimEnd('/');
 
                 // Positions inside the geofence go to geocode.xyz without a key, and the reply is
                 // read with the "geodata" rules rather than Google's.
                 if(IsInChinaArea(location))
                 {
-                    urlBase = "https://geocode.xyz/";
+                    urlBase = (geocoderBase ?? "https://geocode.xyz") + "/";
                     // Numbers are formatted with en-GB, so the decimal separator is always '.'
                     // whatever the device culture.
                     urlLocation = FloatToUniversalString(location.Latitude) + "," + FloatToUniversalString(location.Longitude) + "?geoit=xml";
@@ -553,7 +553,7 @@ namespace GeoInstallerX
                 }
                 else
                 {
-                    urlBase = "https://maps.googleapis.com/maps/api/geocode/xml?";
+                    urlBase = (geocoderBase ?? "https://maps.googleapis.com") + "/maps/api/geocode/xml?";
                     urlLocation = "latlng=" + FloatToUniversalString(location.Latitude) + "," + FloatToUniversalString(location.Longitude);
                     key = "&key=YOUR_GOOGLE_GEOCODING_API_KEY";
                 }

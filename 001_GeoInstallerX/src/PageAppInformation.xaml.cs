@@ -1,9 +1,7 @@
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using GeoInstallerXDroid;
 using GeoInstallerX;
-using Android;
 using Xamarin.Essentials;
 
 namespace GeoInstallerX

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using GeoInstallerX.Helpers;
 using GeoInstallerX.Models;
-using GeoInstallerX.Services;
 using GeoInstallerX.Services.Http;
 using GeoInstallerX.Services.Photo;
 using LANLAVIO.DataCore.Resources;
@@ -43,7 +42,7 @@ namespace GeoInstallerX
             {
                 // An address that starts with "::" is a message to show the user, not an address.
                 // A blank result means the lookup failed.
-                var (address, _, _) = ClassSharedCode.GetAddressInfo(new Position(latitude, longitude));
+                var (address, _) = ClassSharedCode.GetAddressInfo(new Position(latitude, longitude));
 
                 if (string.IsNullOrWhiteSpace(address))
                 {
@@ -340,7 +339,7 @@ namespace GeoInstallerX
             // If no fix is obtained, the whole load is abandoned.
             if (scannedPosition == null && !Credentials.IsFromIdt)
             {
-                await GetLocation();
+                await DetermineLocationAsync();
 
                 if (scannedPosition != null)
                 {
@@ -546,7 +545,7 @@ namespace GeoInstallerX
         /// existing index.
         /// </summary>
         private static int GetLargestSiteIndex() => LibrarySQLiteDatabase.GetItemsFromTable<SiteDetails>("DatabaseLoggers",
-                                                          exclusive: false).Count + 1;
+                                                          forUpload: false).Count + 1;
 
 
         /// <summary>
@@ -746,7 +745,7 @@ namespace GeoInstallerX
             {
                 // A typed site ID is refused if any saved site already uses it, compared by exact
                 // match.
-                var urns = LibrarySQLiteDatabase.GetItemsFromTable<SiteDetails>("DatabaseLoggers",exclusive:false)
+                var urns = LibrarySQLiteDatabase.GetItemsFromTable<SiteDetails>("DatabaseLoggers",forUpload:false)
                     .ToList();
 
                 var list = urns.Where(site => site.SiteId.Equals(text)).ToList();

@@ -10,9 +10,7 @@ using static GeoInstallerX.Helpers.Settings;
 using Device = Xamarin.Forms.Device;
 using GeoInstallerX.Helpers;
 using System.Threading.Tasks;
-using MobileDialog;
 using LANLAVIO.DataCore.Client;
-using LANLAVIO.DataCore.Resources.Credentials;
 
 namespace GeoInstallerX
 {

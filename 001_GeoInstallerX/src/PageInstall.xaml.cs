@@ -4,8 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using DataCore.Resources;
-using GeoInstallerX.Database;
 using GeoInstallerX.Helpers;
 using GeoInstallerX.Models;
 using GeoInstallerX.Services.Photo;
@@ -202,13 +200,13 @@ namespace GeoInstallerX
                 // shown.
                 if (ClassSharedCode.IsConnectionWifi())
                 {
-                    await App.tabbedPage.UploadData(timerCheckFlag: false, autoSaveData: true);
+                    await App.tabbedPage.UploadData(false);
                 }
                 else if (ClassSharedCode.IsConnectionCellular() && Settings.UploadByMobileDataSettings)
                 {
                     await Dialogs.YesNoDialogShow(this, TranslatedText.genericTitleWarning,
                         TranslatedText.dialogWarningMobileDataUpload,
-                        async () => { await App.tabbedPage.UploadData(timerCheckFlag: false, autoSaveData: true); },
+                        async () => { await App.tabbedPage.UploadData(false); },
                         () =>
                         {
                             Dialogs.InfoDialogShow(this, TranslatedText.pageSiteDetailsTitle,
@@ -591,10 +589,10 @@ namespace GeoInstallerX
 
         private async Task LocationItemTapped()
         {
-            await GetLocation();
+            await DetermineLocationAsync();
 
             // For an existing site found in the database, its stored position, ID and notes
-            // replace what GetLocation set. That is why this runs after the location is read.
+            // replace what DetermineLocationAsync set. That is why this runs after the location is read.
             if (!isNewInstall && currentSiteDetails.SiteIdDatabase != 0)
             {
                 currentLoggerInfo.Latitude = currentSiteDetails.SiteLatitude;

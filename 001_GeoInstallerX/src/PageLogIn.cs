@@ -18,7 +18,7 @@ using Plugin.Geolocator;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using static ClassSharedCode;
+using static GeoInstallerX.ClassSharedCode;
 using static GeoInstallerX.App;
 
 namespace GeoInstallerX {

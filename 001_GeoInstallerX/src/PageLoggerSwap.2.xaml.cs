@@ -2,14 +2,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using GeoInstallerX.Models;
-using GeoInstallerX.Services.Exif;
 using GeoInstallerX.Services.Photo;
-using GeoInstallerX.Services.Settings;
-using GeoInstallerX.Services.Ui.Interfaces;
 using GeoInstallerX.ViewModels;
 using GeoInstallerX.ViewModels.List;
-using GeoInstallerX.Views.PageCameraOverlay;
-using GeoInstallerX.Views.PageList.Interfaces;
 using Plugin.Geolocator;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -333,11 +328,7 @@ namespace GeoInstallerX
 					ConfigurePhotoManager(logger.SmsNumber, logger.PosixTime, logger.SiteId);
 			}
 
-			Device.BeginInvokeOnMainThread(() =>
-			{
-				if (string.IsNullOrWhiteSpace(text)) text = "---";
-				_viewModelOldNumber.SubHeader = text;
-			});
+			Device.BeginInvokeOnMainThread(() => GetTileSummaryInfo(text));
 		}
 
 		private void SetNewSmsText(string text)

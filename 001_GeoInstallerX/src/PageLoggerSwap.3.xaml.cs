@@ -1,17 +1,14 @@
 using GeoInstallerX.PageSwap;
 using System;
 using System.Collections.Generic;
-using TableRow = GeoInstallerX.Common.TableRow;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Image = Xamarin.Forms.Image;
 using Font = Xamarin.Forms.Font;
-using GeoInstallerX.Common.Logging;
 
 namespace GeoInstallerX
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PageLoggerSwap : ContentPage, IPageLocationListener
     {
         private ViewListItemCell ViewOldSms;

@@ -5,7 +5,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
 
-using GeoInstallerX.PageHistory;
 using GeoInstallerX.Helpers;
 
 using System.Threading.Tasks;
@@ -29,64 +28,6 @@ namespace GeoInstallerX
 
 
 
-        public async Task<SiteDetails> GetUserDeviceConfirmationAsync(List<SiteDetails> listOfSiteDetails, List<ListItemDeviceType> listOfDeviceTypes)
-        {
-            TaskCompletionSource<SiteDetails> tcs = new TaskCompletionSource<SiteDetails>();
-
-            List<string> deviceTypeList = new List<string>();
-            foreach (var t in listOfSiteDetails)
-            {
-                foreach (var m in listOfDeviceTypes)
-                {
-                    // One option is added for each site and device type pair where the site's SMS
-                    // number contains the device's number.
-                    if (t.SmsNumber.Contains(m.smsNumber))
-                    {
-                        var fullName = GetFullDeviceType(m.smsNumber, m.deviceType);
-                        deviceTypeList.Add(fullName);
-                    }
-                }
-            }
-
-            var sites = new WarningDialog_Multi(deviceTypeList);
-            ContextDialog customDialog = new ContextDialog
-            {
-                Title = TranslatedText.loginLabelDevice,
-                Content = sites
-            };
-            sites.OnOK =
-                (str) =>
-                {
-                    if (str == TranslatedText.transmitterNone)
-                    {
-                        InfoDialogShow(TranslatedText.genericTitleScan, TranslatedText.dialogInfoCheckDeviceIsSetup);
-                        tcs.TrySetResult(null);
-                    }
-                    else
-                    {
-                        // Extract the header number that was substrated by 1 by the tile textscaler
-                        int deviceType = -1;
-                        // Options start with a 1-based number before the first '.', so "3.…"
-                        // selects index 2.
-                        int pos = str.IndexOf('.');
-                        if (pos >= 0)
-                        {
-                            int.TryParse(str.Substring(0, pos), out deviceType);
-                            deviceType--;
-                        }
-                        var deviceTypeSelected = listOfDeviceTypes[deviceType];
-                        // Picks the first site whose SMS number contains the chosen device's
-                        // number, or null if none does.
-                        var siteSelected = listOfSiteDetails.Find(item => item.SmsNumber.Contains(deviceTypeSelected.smsNumber));
-                        tcs.TrySetResult(siteSelected);
-                    }
-                };
-
-            await Dialogs.CustomDialogShow(_instance, customDialog);
-            // Completes only from OnOK, with null when "none" was picked.
-            return await tcs.Task;
-        }
-
         async Task SetLocationAsync()
         {
             // Only one acquisition may run at a time. Every return after the flag is set below
@@ -96,7 +37,7 @@ namespace GeoInstallerX
                 return;
             }
 
-            var status = await ClassSharedCode.ValidatePermissionsAsync();
+            var status = await ClassSharedCode.ValidatePermissionsAsync(false, true, false, false);
             if (!status.HasFlag(PermissionState.LocationEnabled))
             {
                 Dialogs.InfoDialogShow(this, TranslatedText.genericTitleLocation, TranslatedText.loginDialogErrorPermissionsRequired);

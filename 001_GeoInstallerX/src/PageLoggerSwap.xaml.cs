@@ -1,13 +1,7 @@
-using ExifLibrary;
 using GeoInstallerX.Helpers;
 using GeoInstallerX.Models;
 using GeoInstallerX.PageSwap;
 using GeoInstallerX.Services.Photo;
-using LANLAVIO.DataCore.Client.Models;
-using LANLAVIO.DataCore.Client.Request;
-using LANLAVIO.DataCore.Client.Response;
-using LANLAVIO.MobileDialog.PopupWindow;
-using MonoDevice = Android.OS.Build;
 using System;
 using System.Linq;
 using System.Collections.Generic;
@@ -18,7 +12,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ZXing;
 using Application = Xamarin.Forms.Application;
-using XamEffects;
 using GeoInstallerX.ViewModels;
 using GeoInstallerX.ViewModels.List;
 
@@ -293,7 +286,7 @@ namespace GeoInstallerX
             // stay unique and match the cell's Text.
             if (TranslatedText.labelGps.Equals(thisItem.Text))
             {
-                await GetLocation();
+                await SetLocationAsync();
             }
             else if (TranslatedText.LabelSiteAddress.Equals(thisItem.Text))
             {
@@ -329,26 +322,6 @@ namespace GeoInstallerX
                 {
                     InfoDialogShow(TranslatedText.GroupTitlePhotos, TranslatedText.dialogInfoValidSmsPhotos);
                 }
-            }
-        }
-
-        private async Task GetLocation()
-        {
-            // A fresh completion source is made for each request. OnLocationObtained uses
-            // TrySetResult, so any later fix for the same request is ignored.
-            _locationTaskCompletionSource = new TaskCompletionSource<Position>();
-
-            SubscribeToLocationListener(this);
-
-            var dialogResult = await Dialogs.YesNoDialogShow(this, TranslatedText.labelGps, TranslatedText.searchLocationWithCaptcha);
-
-            if (dialogResult)
-            {
-                await App.tabbedPage.StartGpsListening(this);
-            }
-            else
-            {
-                await ClassSharedCode.GetCurrentLocation(this);
             }
         }
 
@@ -465,7 +438,7 @@ namespace GeoInstallerX
             }
             else if (TranslatedText.mapPageTitle.Equals(name))
             {
-                await GetLocation();
+                await SetLocationAsync();
             }
 
             _hasBeenClicked = false;
@@ -678,7 +651,7 @@ namespace GeoInstallerX
                 return;
             }
 
-            await App.tabbedPage.UploadData(_newLoggerInfo, isSave: true);
+            await App.tabbedPage.UploadData(_newLoggerInfo, processReturnMessages: true);
             ResetFields();
         }
         private void OnEndSavedSwap()

@@ -1,5 +1,4 @@
 using GeoInstallerX.ViewModels;
-using GeoInstallerX.Services.Media;
 using GeoInstallerX.Services.Photo;
 using Plugin.Geolocator.Abstractions;
 using Plugin.Media;
@@ -9,7 +8,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
-using LANLAVIO.MobileStorage.Permissions;
 using System.IO;
 using System.Linq;
 using Xamarin.Essentials;

@@ -1,5 +1,5 @@
 using Xamarin.Forms;
-using ClassSharedCode;
+using static GeoInstallerX.ClassSharedCode;
 using Xamarin.Forms.Maps;
 
 namespace GeoInstallerX

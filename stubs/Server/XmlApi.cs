@@ -65,7 +65,7 @@ namespace Server
 
         private static IResult ErrorMessage(string message) => Xml(new XElement("errorMessage", new XElement("id", message)));
 
-        private static IResult Response(ServerState s, bool success, string message, int errorCode = 0) =>
+        private static IResult Response(ServerState s, bool success, string message, string errorCode = null) =>
             Xml(new XElement("Response",
                 new XElement("result", success ? "success" : "failure"),
                 new XElement("APIVersion", s.Version),
@@ -115,16 +115,16 @@ namespace Server
             user = CheckUser(s, f);
             if (user == null)
             {
-                return Response(s, false, BAD_LOGIN, 1);
+                return Response(s, false, BAD_LOGIN, "InvalidUnPw");
             }
             logger = s.FindLogger(0, f["number"]);
             if (logger == null)
             {
-                return Response(s, false, $"Logger {f["number"]} not found", 2);
+                return Response(s, false, $"Logger {f["number"]} not found", "UnknownLogger");
             }
             if (!s.AccountTree(user.AccountId).Contains(logger.Owner))
             {
-                return Response(s, false, $"Logger {logger.Sms} is not accessible to {user.Username}", 3);
+                return Response(s, false, $"Logger {logger.Sms} is not accessible to {user.Username}", "PermissionDenied");
             }
             return null;
         }
@@ -157,11 +157,11 @@ namespace Server
                     site = s.Sites.FirstOrDefault(x => x.Id == f.Int("siteIdDatabase")) ?? s.Sites.FirstOrDefault(x => x.Name == f["siteId"] && tree.Contains(x.Owner));
                     if (site == null || !tree.Contains(site.Owner))
                     {
-                        return Response(s, false, $"Site {f["siteId"]} not found", 4);
+                        return Response(s, false, $"Site {f["siteId"]} not found", "SiteNotFound");
                     }
                     break;
                 default:
-                    return Response(s, false, $"Unknown install type {f["installType"]}", 5);
+                    return Response(s, false, $"Unknown install type {f["installType"]}", "UnknownInstallType");
             }
             site.Address = f["address"] ?? site.Address;
             site.Notes = f["notes"] ?? site.Notes;
@@ -189,7 +189,7 @@ namespace Server
             var file = f.File;
             if (file == null)
             {
-                return Response(s, false, "No photo received", 6);
+                return Response(s, false, "No photo received", "UploadFailed");
             }
             s.Store("photo", logger.Sms, f["filename"] ?? file.FileName, Read(file));
             return Response(s, true, $"Photo {f["filename"] ?? file.FileName} stored");

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 using Android.Content;
-using LANLAVIO.DataCore.Resources.SearchBarExtensions;
+using GeoInstallerX;
 using Xamarin.Forms.Platform.Android;
 
 [assembly: Xamarin.Forms.ExportRenderer(typeof(ExtendedSearchBar), typeof(GeoInstallerX.Droid.ExtendedSearchBarRenderer))]

@@ -63,6 +63,18 @@ namespace GeoInstallerX.Helpers
 
 		#endregion
 
+        /// <summary>
+        /// The values EnvironmentType holds once an environment is chosen. They match
+        /// PageTabs.EnvironmentType, so the setting can be cast to that enum; 0 is no choice yet.
+        /// </summary>
+        public static class EnvironmentTypes
+        {
+            public const int CLEAN = 1;
+            public const int SEWER = 2;
+            public const int ENERGY = 3;
+            public const int OTHER = 4;
+        }
+
 		/// <summary>
 		/// Gets or sets the general settings string.
 		/// There is no data initially for this property.

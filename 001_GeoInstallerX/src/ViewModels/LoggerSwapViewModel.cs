@@ -2,9 +2,6 @@ using System;
 using GeoInstallerX.Models;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using static LANLAVIO.DataCore.Client.Models.DataCoreClientResponse;
-using static LANLAVIO.DataCore.Client.Models.RestServiceResponse;
-using Data = LANLAVIO.DataCore.Client.Models.DataCoreClientResponse.Data;
 
 namespace GeoInstallerX.ViewModels
 {

@@ -7,9 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Xamarin.Forms;
-using static LANLAVIO.DataCore.Client.Models.DataCoreClientResponse;
-using static LANLAVIO.DataCore.Client.Models.RestServiceResponse;
-using Data = LANLAVIO.DataCore.Client.Models.DataCoreClientResponse.Data;
 
 namespace GeoInstallerX.ViewModels
 {

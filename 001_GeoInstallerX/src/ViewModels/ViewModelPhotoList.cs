@@ -1,8 +1,6 @@
 using GeoInstallerX.Models;
 using GeoInstallerX.Services.Photo;
 using Xamarin.Forms;
-using static LANLAVIO.DataCore.Client.Models.DataCoreClientResponse;
-using Data = LANLAVIO.DataCore.Client.Models.DataCoreClientResponse.Data;
 
 namespace GeoInstallerX.ViewModels
 {
@@ -80,8 +78,19 @@ namespace GeoInstallerX.ViewModels
             {
                 _photoPath = value;
                 OnPropertyChanged(nameof(PhotoPath));
+                OnPropertyChanged(nameof(PhotoShowPath));
             }
         }
+
+        /// <summary>
+        /// The file the photo list shows, which is the photo's own file.
+        /// </summary>
+        public string PhotoShowPath => PhotoPath;
+
+        /// <summary>
+        /// When the photo was taken, in local time.
+        /// </summary>
+        public string PhotoTaken => System.DateTimeOffset.FromUnixTimeMilliseconds(PhotoTime).LocalDateTime.ToString(ClassSharedCode.DATE_FORMAT_DATE_TIME);
 
         public uint DeploymentTime
         {

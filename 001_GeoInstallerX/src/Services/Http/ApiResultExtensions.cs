@@ -173,7 +173,7 @@ namespace GeoInstallerX.Services.Http
             return false;
         }
 
-        public static string GetKnownApiErrorCode(string errorMessage)
+        public static string GetKnownApiErrorCode(this string errorMessage)
         {
             foreach (var keyToResource in TRANSLATED_TEXT_SYNC_ERRORS)
             {

@@ -36,4 +36,12 @@ namespace GeoInstallerX.Services.Http
 
         #endregion
     }
+
+    /// <summary>
+    /// A response from the XML API, or an upload result, that carries only its error.
+    /// </summary>
+    public class ServerResponse
+    {
+        public ApiError Error { get; set; }
+    }
 }

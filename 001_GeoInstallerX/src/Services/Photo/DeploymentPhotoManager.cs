@@ -47,7 +47,7 @@ namespace GeoInstallerX.Services.Photo
             SiteId = siteId;
             // The cleaned SMS is the value queried and stored, so every lookup for this deployment
             // uses the same form.
-            _loggerSms = loggerSms.TextClean();
+            _loggerSms = ClassSharedCode.TextClean(loggerSms);
             _deploymentTime = deploymentTime;
             Photos = PhotoRepository.GetPhotosForDeployment(_loggerSms, _deploymentTime);
 
@@ -350,7 +350,7 @@ namespace GeoInstallerX.Services.Photo
                 PhotoTime = milliseconds,
                 ImportType = importType,
                 FileName = System.IO.Path.GetFileName(filePath),
-                PhotoName = $"{SiteId}_{timestamp}_{index}".TextClean(),
+                PhotoName = ClassSharedCode.TextClean($"{SiteId}_{timestamp}_{index}"),
                 PhotoPath = filePath,
                 Uploaded = false
             };
