@@ -173,6 +173,34 @@ namespace GeoInstallerX.Tests.App
             }
         }
 
+        /// <summary>
+        /// Logs in as a user would: the server settings from the login page's toolbar, then the
+        /// username and password and the login button; waits for the main tabs.
+        /// </summary>
+        public async Task LogIn(string user = "alice", string password = "alice123", string server = null,
+            string installAccount = "northwater", string storageAccount = "northstores", bool waitForTabs = true)
+        {
+            var login = await WaitForPage<PageLogIn>();
+            await OnMain(() => ((IMenuItemController)login.ToolbarItems[0]).Activate());
+            var settings = await WaitForPage<PageConfigureServer>();
+            await OnMain(() =>
+            {
+                settings.FindByName<Entry>("FieldServerUrl").Text = server ?? ServerUrl;
+                settings.FindByName<Entry>("FieldInstallAccount").Text = installAccount;
+                settings.FindByName<Entry>("FieldStorageAccount").Text = storageAccount;
+                ((IMenuItemController)settings.ToolbarItems[0]).Activate();
+            });
+            await WaitForPage<PageLogIn>();
+            await OnMain(() =>
+            {
+                login.FindByName<Entry>("FieldUsername").Text = user;
+                login.FindByName<Entry>("FieldPassword").Text = password;
+                login.Descendants().OfType<Button>().First().SendClicked();
+            });
+            if (waitForTabs)
+                await WaitUntil(() => App.MainPage is NavigationPage n && n.CurrentPage is PageTabs && Shown().GetType().Name != "LoadingPage", "the main tabs", 30);
+        }
+
         public List<string> Snapshot()
         {
             lock (Printed) return Printed.ToList();
