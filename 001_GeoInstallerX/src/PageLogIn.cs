@@ -361,7 +361,7 @@ namespace GeoInstallerX {
                 }
 
                 Dialogs.LoadingDialogSetText(TranslatedText.loginDialogLoadingCheckIans);
-                string[] getInstallAccountNames = Credentials.installAccountName?.Split(',');
+                string[] getInstallAccountNames = Credentials.installAccountNameDisplay?.Split(',');
                 if (!CheckInstallAccountNames(getInstallAccountNames)) {
                     DismissLoadingDialog();
                     return;
@@ -372,7 +372,7 @@ namespace GeoInstallerX {
                 Credentials.listOfStorageLocationAccounts.Clear();
 
                 if (!string.IsNullOrEmpty(Credentials.storageAccountName)) {
-                    string[] getStorageAccount = Credentials.storageAccountName.Split(',');
+                    string[] getStorageAccount = Credentials.storageAccountNameDisplay.Split(',');
                     if (!CheckInstallAccountNames(getStorageAccount)) {
                         DismissLoadingDialog();
                         return;

@@ -38,6 +38,10 @@ namespace GeoInstallerX.Host
             _initialised = true;
             Device.PlatformServices = new PlatformServices(Loop);
             Device.Info = new ScreenInfo();
+            // The screen's size and density, as the head gives them to the app.
+            App.DisplayScreenWidth = Device.Info.ScaledScreenSize.Width;
+            App.DisplayScreenHeight = Device.Info.ScaledScreenSize.Height;
+            App.DisplayScaleFactor = Device.Info.ScalingFactor;
             Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.RegisterSingleton<ISystemResourcesProvider>(new SystemResources());
             DependencyService.RegisterSingleton<IDeserializer>(new PropertiesFile());
@@ -127,7 +131,9 @@ namespace GeoInstallerX.Host
             app.ModalPushed += (s, e) =>
             {
                 EnableTree(e.Modal);
-                Below(app, e.Modal)?.SendDisappearing();
+                // The app's loading dialog stands for a phone's popup, which leaves the page under it shown.
+                if (e.Modal.GetType().Name != "LoadingPage")
+                    Below(app, e.Modal)?.SendDisappearing();
                 e.Modal.SendAppearing();
             };
             app.ModalPopped += (s, e) =>

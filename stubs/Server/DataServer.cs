@@ -17,6 +17,7 @@ namespace Server
             state.Version = options["version"] ?? state.Version;
 
             var builder = WebApplication.CreateBuilder(args);
+            builder.Services.AddSingleton(state);
             builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
             var app = builder.Build();
             XmlApi.Map(app, state);

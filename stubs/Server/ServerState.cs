@@ -148,6 +148,10 @@ namespace Server
             return tree;
         }
 
+        /// <summary>The account at the top of the account's tree (a DMA's company account).</summary>
+        public int TopAccount(int accountId) =>
+            Accounts.FirstOrDefault(a => a.Id == accountId)?.Parent is int parent ? TopAccount(parent) : accountId;
+
         public Logger FindLogger(int id, string sms) =>
             Loggers.FirstOrDefault(l => id > 0 ? l.Id == id : !string.IsNullOrEmpty(sms) && l.Sms == sms);
 

@@ -37,7 +37,8 @@ namespace Server
         {
             Handle(app, "/version.ashx", state, (s, f) => Xml(new XElement("ServerInfo",
                 new XElement("Version", s.Version), new XElement("ReleaseDate", s.ReleaseDate))));
-            Handle(app, "/userapi.ashx", state, Login);
+            // userapi.ashx came with 2.15; an older server logs in through loggerupdateapi.ashx only.
+            Handle(app, "/userapi.ashx", state, (s, f) => float.Parse(s.Version, CultureInfo.InvariantCulture) < 2.15f ? Results.NotFound() : Login(s, f));
             Handle(app, "/loggerupdateapi.ashx", state, LoggerUpdate);
             Handle(app, "/loggerapi.ashx", state, LoggerApi);
             Handle(app, "/GetTable.ashx", state, GetTable);
@@ -273,7 +274,7 @@ namespace Server
             var list = rows.ToList();
             return Xml(new XElement("response",
                 new XElement("accountNumLoggers", list.Count),
-                f.Flag("summaryonly") ? null : new XElement("loggers", list.Select(r => LoggerElement(r.Site, r.Logger)))));
+                f.Flag("summaryonly") ? null : new XElement("loggers", list.Select(r => LoggerElement(s, r.Site, r.Logger)))));
         }
 
         private static IEnumerable<(Site Site, Logger Logger)> SitesOf(ServerState s, HashSet<int> tree, bool withEmptySites) =>
@@ -281,8 +282,11 @@ namespace Server
                 .Select(site => (site, s.LoggerOf(site)))
                 .Where(r => withEmptySites || r.Item2 != null);
 
-        /// <summary>One site with its logger, in the element order the large download manager reads (longitude last).</summary>
-        private static XElement LoggerElement(Site site, Logger logger) => new XElement("logger",
+        /// <summary>
+        /// One site with its logger, in the element order the large download manager reads (longitude last). The
+        /// site's owner is the company account at the top of its DMA's tree, as the logger's owner is.
+        /// </summary>
+        private static XElement LoggerElement(ServerState s, Site site, Logger logger) => new XElement("logger",
             new XElement("loggerid", logger?.Id.ToString() ?? ""),
             new XElement("mobileNumber", logger?.Sms ?? ""),
             new XElement("dateLastMessageReceived", logger?.LastCallIn ?? ""),
@@ -290,7 +294,7 @@ namespace Server
             new XElement("serialNumber", logger?.Serial ?? ""),
             new XElement("loggerOwner", logger?.Owner.ToString() ?? ""),
             new XElement("id", site?.Id ?? 0),
-            new XElement("owner", site?.Owner ?? 0),
+            new XElement("owner", site == null ? 0 : s.TopAccount(site.Owner)),
             new XElement("siteId", site?.Name ?? ""),
             new XElement("siteName", site?.Address ?? ""),
             new XElement("SiteNotes", site?.Notes ?? ""),

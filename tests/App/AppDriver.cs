@@ -111,6 +111,13 @@ namespace GeoInstallerX.Tests.App
             return server.Urls.First();
         }
 
+        /// <summary>The state of the server stand-in at the URL: the shared one (no URL) or one this test started.</summary>
+        public global::Server.ServerState ServerState(string url = null)
+        {
+            var server = url == null ? SharedServer() : _ownServers.First(s => s.Urls.First() == url);
+            return (global::Server.ServerState)server.Services.GetService(typeof(global::Server.ServerState));
+        }
+
         /// <summary>Queues the buttons to press (or texts to enter) for the next dialogs, in order; with none queued the first button is pressed.</summary>
         public void Answer(params string[] buttons)
         {
