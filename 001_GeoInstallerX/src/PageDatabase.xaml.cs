@@ -84,6 +84,7 @@ namespace GeoInstallerX
                 if (listOfDatabaseItemsLoggers.Count == 0) //None found
                 {
                     ShowMapButton.IsVisible = false;
+                    IsListEmpty = true;
                 }
                 else
                 {

@@ -324,6 +324,7 @@ namespace GeoInstallerX
             // showing.
             if (await ClassSharedCode.ClearDatabase(CurrentPage, _photoRepository) && CurrentPage == pageDatabase)
             {
+                Helpers.Settings.TimeOfLastServerSync = 0;
                 pageDatabase.ShowAll();
             }
         }
