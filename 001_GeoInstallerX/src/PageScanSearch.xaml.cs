@@ -298,10 +298,10 @@ namespace GeoInstallerX
 			listOfSitesBySite = ClassSharedCode.GetSiteDetailsFromServer(this, searchText);
 
 			// Error so no result returned (No internet)
-			if (!ClassSharedCode.GetSiteDetailsBySerialNumber(this, searchText, ref listOfSitesBySerial))
+			// A serial that matches nothing also gives false, so the search fails only when the
+			// number found no site either.
+			if (!ClassSharedCode.GetSiteDetailsBySerialNumber(this, searchText, ref listOfSitesBySerial) && listOfSitesBySite == null)
 			{
-				// A failed serial lookup fails the whole server search, even if the site lookup
-				// returned results.
 				return null;
 			}
 

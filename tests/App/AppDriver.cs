@@ -164,8 +164,9 @@ namespace GeoInstallerX.Tests.App
         /// <summary>Waits for a page of this type to be the page the user sees.</summary>
         public async Task<T> WaitForPage<T>(int seconds = 15) where T : Page
         {
-            await WaitUntil(() => Shown() is T, "page " + typeof(T).Name, seconds);
-            return (T)await OnMain(Shown);
+            T page = null;
+            await WaitUntil(() => (page = Shown() as T) != null, "page " + typeof(T).Name, seconds);
+            return page;
         }
 
         /// <summary>The page the user sees: the top modal page, else the innermost current page.</summary>

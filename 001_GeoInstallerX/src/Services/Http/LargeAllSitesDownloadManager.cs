@@ -51,14 +51,15 @@ namespace GeoInstallerX.Services.Http
             const int DUPS_FROM_SAVED_RESPONSE = 1;
             const int UNEXPECTED_ERROR = 255;
 
-            // Turns "a=1&b=2" into form fields. Split is lazy, so a pair without '=' throws only
+            // Turns "a=1&b=2" into form fields; the values arrive escaped and the form content
+            // escapes them again, so they are unescaped here. Split is lazy, so a pair without '=' throws only
             // when the content is built inside the try, and ends as an unexpected error.
             var headerItems = header
                 .Split("&")
                 .Select(x =>
                 {
                     var spl = x.Split("=");
-                    return new KeyValuePair<string, string>(spl[0], spl[1]);
+                    return new KeyValuePair<string, string>(spl[0], Uri.UnescapeDataString(spl[1]));
                 });
 
             // loggerCount comes from the summary element. check is the sum of rows reported by the
