@@ -360,7 +360,7 @@ namespace GeoInstallerX
                     device.Latitude,
                     device.Longitude,
                     device.SiteId,
-                    device.Address.Replace(",", "\n"));
+                    device.Address?.Replace(",", "\n"));
             }
 
 

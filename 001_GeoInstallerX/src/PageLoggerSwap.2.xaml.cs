@@ -85,10 +85,10 @@ namespace GeoInstallerX
 				scanType = _newSiteScanType;
 			}
 
-			// With no preset scan type the length decides: "12345678" (8 digits) is looked up as
-			// an SMS number, "123456789" (9 or more) as a serial number.
+			// With no preset scan type the length decides, as on the install page: "123456789" (9
+			// or more) is looked up as an SMS number, "12345678" (8 digits) as a serial number.
 			if (scanType == ClassSharedCode.ScanType.UNKNOWN)
-				scanType = smsNumber.Length < 9
+				scanType = ClassSharedCode.IsSmsNumber(smsNumber)
 					? ClassSharedCode.ScanType.SMS_NUMBER
 					: ClassSharedCode.ScanType.SERIAL_NUMBER;
 
@@ -115,7 +115,7 @@ namespace GeoInstallerX
 				case ClassSharedCode.ScanType.SERIAL_NUMBER:
 				{
 					var listOfSiteDetails = new List<SiteDetails>();
-					if (!ClassSharedCode.GetSiteDetailsBySerialNumber(this, smsNumber, ref listOfSiteDetails))
+					if (!ClassSharedCode.GetSiteDetailsBySerialNumber(this, smsNumber, ref listOfSiteDetails) || listOfSiteDetails.Count == 0)
 					{
 						InfoDialogShow(TranslatedText.genericTitleError, TranslatedText.dialogErrorInvalidSms);
 						return false;
@@ -302,7 +302,7 @@ namespace GeoInstallerX
 
 		public void EnableSiteUpdateSwitch(bool enable)
 		{
-			Device.BeginInvokeOnMainThread(() => { });
+			Device.BeginInvokeOnMainThread(() => { SwitchUpdateSite.IsEnabled = enable; });
 		}
 
 		private void ConfigurePhotoManager(string sms, uint time, string siteId)

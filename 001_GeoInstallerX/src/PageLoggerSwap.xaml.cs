@@ -38,7 +38,8 @@ namespace GeoInstallerX
 
         private string TextGps
         {
-            get => $"{_newLoggerInfo.Latitude}, {_newLoggerInfo.Longitude}";
+            // A zero in either coordinate counts as no position, as in LoggerSwapViewModel.Gps.
+            get => _newLoggerInfo.Latitude == 0 || _newLoggerInfo.Longitude == 0 ? string.Empty : $"{_newLoggerInfo.Latitude}, {_newLoggerInfo.Longitude}";
             set
             {
                 var coordinates = value;
@@ -436,7 +437,7 @@ namespace GeoInstallerX
                     }
                 });
             }
-            else if (TranslatedText.mapPageTitle.Equals(name))
+            else if (TranslatedText.labelGps.Equals(name))
             {
                 await SetLocationAsync();
             }
@@ -668,6 +669,7 @@ namespace GeoInstallerX
         /// </summary>
         public void ResetFields()
         {
+            _newLoggerInfo = new LoggerInfo();
             SetOldSmsText(String.Empty);
             SetNewSmsText(String.Empty);
             TextAddress = String.Empty;

@@ -47,11 +47,14 @@ namespace GeoInstallerX.PageSwap
                 LibrarySQLiteDatabase.InsertOrUpdateSiteWithId(CreateLocalSiteFromServerSite(result.Updated, newSite));
 
                 // Then remove the logger information from the original db site only after updating it above
-                newSite.LoggerId = 0;
-                newSite.SerialNumber = string.Empty;
-                newSite.SmsNumber = string.Empty;
-                newSite.LoggerType = string.Empty;
-                LibrarySQLiteDatabase.InsertOrUpdateSiteWithId(newSite);
+                if (newSite != null)
+                {
+                    newSite.LoggerId = 0;
+                    newSite.SerialNumber = string.Empty;
+                    newSite.SmsNumber = string.Empty;
+                    newSite.LoggerType = string.Empty;
+                    LibrarySQLiteDatabase.InsertOrUpdateSiteWithId(newSite);
+                }
 
                 // Both state flags are set together, and only after every local site write above
                 // has run.
