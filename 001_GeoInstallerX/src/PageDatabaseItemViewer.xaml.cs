@@ -305,7 +305,7 @@ namespace GeoInstallerX
                 var rowNumber = photoIndex / NUMBER_OF_PHOTO_COLUMNS;
                 var columnNumber = photoIndex % NUMBER_OF_PHOTO_COLUMNS;
                 var tapGestureRecogniser = new TapGestureRecognizer();
-                tapGestureRecogniser.Tapped += (sender, e) => DisplayPhoto(photo, false);
+                tapGestureRecogniser.Tapped += (sender, e) => DisplayPhoto(photo, isMissing);
 
                 if (isMissing)
                 {

@@ -486,7 +486,7 @@ namespace GeoInstallerX
                 case DetailsItemId.Photos:
 
                     if (currentLoggerInfo != null
-                        && !string.IsNullOrWhiteSpace(SmsNumber))
+                        && !ClassSharedCode.IsStringNullOrDefault(SmsNumber))
                     {
                         // The manager is built only when none exists, from the device number, time
                         // and site ID as they are at that moment.

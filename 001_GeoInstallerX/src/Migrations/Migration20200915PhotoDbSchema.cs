@@ -45,8 +45,9 @@ namespace GeoInstallerX.Migrations
         }
 
         /// <summary>
-        /// Returns true only when at least one of the four new columns is absent. If the table info
-        /// cannot be read, the error is logged and the migration is skipped.
+        /// Returns true only when the table exists and at least one of the four new columns is
+        /// absent. A fresh install has no table yet, so there is nothing to migrate. If the table
+        /// info cannot be read, the error is logged and the migration is skipped.
         /// </summary>
         protected override bool CheckShouldProceedWithMigration()
         {
@@ -59,7 +60,7 @@ namespace GeoInstallerX.Migrations
                 // Except is a set difference, so any single missing column triggers a full rebuild
                 // of every row.
                 var missing = NEW_COLUMN_DEFINITIONS.Except(existingCols);
-                return missing.Any();
+                return existingCols.Any() && missing.Any();
             }
             catch (Exception ex)
             {

@@ -334,9 +334,11 @@ namespace GeoInstallerX.Services.Photo
             var time = DateTimeOffset.UtcNow;
 
             var timestamp = time.ToUnixTimeSeconds();
-            // PhotoTime in milliseconds is part of the key, so two imports in the same millisecond
-            // would share a key.
+            // PhotoTime in milliseconds is part of the key, so an import in the same millisecond as
+            // another photo of this deployment takes the next free millisecond.
             var milliseconds = time.ToUnixTimeMilliseconds();
+            while (Photos.Concat(_removed).Any(x => x.PhotoTime == milliseconds))
+                milliseconds++;
 
             // Generate the photoName
             var index = Photos.Count + _removed.Count;
