@@ -825,7 +825,7 @@ namespace GeoInstallerX
             // The local record is used only with servers newer than 2.14. Otherwise, or when no
             // local record exists, the check goes to the server.
             if(GetCurrentLoggerLocation(ref tempDeployment, smsNumber: siteDetails.SmsNumber) &&
-               Credentials.serverVersionFloat > 2.14)
+               Credentials.serverVersionFloat > 2.14f)
             {
                 if(tempDeployment.OwnerId == Credentials.parentAccountId)
                 {

@@ -59,7 +59,8 @@ namespace GeoInstallerX
                     if (!ClassSharedCode.IsStringNullOrDefault(currentLoggerInfo.Address) &&
                          currentLoggerInfo.Address != address)
                     {
-                        await OverrideAddress(address);
+                        // Answering no keeps the address the record holds.
+                        if (!await OverrideAddress(address)) return;
                     }
                     else
                     {

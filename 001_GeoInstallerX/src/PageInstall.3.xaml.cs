@@ -510,21 +510,21 @@ namespace GeoInstallerX
                 Dialogs.InfoDialogShow(
                     this,
                     TranslatedText.genericTitleOops,
-                    TranslatedText.dialogErrorChamberLengthEmpty);
+                    TranslatedText.dialogErrorMprnEmpty);
             }
             else if (DefaultValues.Contains(MeterSerialNumber))
             {
                 Dialogs.InfoDialogShow(
                     this,
                     TranslatedText.genericTitleOops,
-                    TranslatedText.dialogErrorChamberWidthEmpty);
+                    TranslatedText.dialogErrorMeterSnEmpty);
             }
             else if (DefaultValues.Contains(NumberBillableDials))
             {
                 Dialogs.InfoDialogShow(
                     this,
                     TranslatedText.genericTitleOops,
-                    TranslatedText.dialogErrorChamberDepthEmpty);
+                    TranslatedText.dialogErrorBillableDialsEmpty);
             }
             else
             {

@@ -148,9 +148,8 @@ namespace GeoInstallerX
                 // To enable usage of map even when no deployed internet with unusable cellular connection
                 if (IsConnectionWifiOrCellular())
                 {
-                    // Stays null when the map is not shown, and null is handled by the last branch
-                    // below.
-                    object mapData = null;
+                    // When the map is not shown, the acquired position is used as it is.
+                    object mapData = currentLocation;
                     // The loading dialog is closed while the map is up and reopened afterwards for
                     // the address lookup.
                     Dialogs.DismissLoadingDialog();

@@ -789,13 +789,13 @@ namespace GeoInstallerX
             return Math.PI * degrees / 180.0d;
         }
 
-        private async Task OverrideAddress(string address)
+        private async Task<bool> OverrideAddress(string address)
         {
             // The loading dialog is closed so the question is visible. The address is overwritten
             // only if the user answers Yes.
             Dialogs.DismissLoadingDialog();
 
-            await Dialogs.YesNoDialogShow(this, TranslatedText.genericTitleSiteAddress,
+            return await Dialogs.YesNoDialogShow(this, TranslatedText.genericTitleSiteAddress,
                 TranslatedText.dialogWarningOverwriteAddress, () => SetAddressText(address));
         }
 

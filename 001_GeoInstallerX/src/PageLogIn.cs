@@ -993,7 +993,7 @@ namespace GeoInstallerX {
 
                 System.Xml.XmlNodeList subAccountIdNodeList = xmlDoc.GetElementsByTagName("accountID");
                 if (subAccountIdNodeList.Count > 0) {
-                    Credentials.installAccountNameId = Convert.ToInt32(subAccountIdNodeList.Item(0).InnerText);
+                    // The install account's id stays as HandleSubAccounts set it.
                     subAccountIdNodeList = xmlDoc.GetElementsByTagName("SubAccount");
                     // Unlike the zone list, storage locations are replaced outright on each login,
                     // with no merge.

@@ -523,6 +523,9 @@ namespace GeoInstallerX
         public static string dialogErrorChamberWidthEmpty = Localise.TextString("SiteDetailsDialogErrorChamberWidthEmpty");
         public static string dialogErrorChamberDepthEmpty = Localise.TextString("SiteDetailsDialogErrorChamberDepthEmpty");
         public static string dialogErrorChamberTypeEmpty = Localise.TextString("SiteDetailsDialogErrorChamberTypeEmpty");
+        public static string dialogErrorMprnEmpty = Localise.TextString("SiteDetailsDialogErrorMprnEmpty");
+        public static string dialogErrorMeterSnEmpty = Localise.TextString("SiteDetailsDialogErrorMeterSnEmpty");
+        public static string dialogErrorBillableDialsEmpty = Localise.TextString("SiteDetailsDialogErrorBillableDialsEmpty");
         public static string dialogErrorDeviceSaveFail = Localise.TextString("SiteDetailsDialogErrorDeviceSaveFail");
         public static string dialogErrorDmaEmpty = Localise.TextString("SiteDetailsDialogErrorDmaEmpty");
         public static string dialogErrorEmptyGps = Localise.TextString("SiteDetailsDialogErrorEmptyGps");
@@ -1075,6 +1078,9 @@ namespace GeoInstallerX
             dialogErrorChamberLengthEmpty = Localise.TextString("SiteDetailsDialogErrorChamberLengthEmpty");
             dialogErrorChamberWidthEmpty = Localise.TextString("SiteDetailsDialogErrorChamberWidthEmpty");
             dialogErrorChamberDepthEmpty = Localise.TextString("SiteDetailsDialogErrorChamberDepthEmpty");
+            dialogErrorMprnEmpty = Localise.TextString("SiteDetailsDialogErrorMprnEmpty");
+            dialogErrorMeterSnEmpty = Localise.TextString("SiteDetailsDialogErrorMeterSnEmpty");
+            dialogErrorBillableDialsEmpty = Localise.TextString("SiteDetailsDialogErrorBillableDialsEmpty");
             dialogErrorUpload1 = Localise.TextString("SiteDetailsDialogErrorUpload1");
             dialogErrorUpload2 = Localise.TextString("SiteDetailsDialogErrorUpload2");
             // This uses the unprefixed key, as in the declaration.

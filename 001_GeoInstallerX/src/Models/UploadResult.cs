@@ -39,14 +39,15 @@ namespace GeoInstallerX.Models
                 UploadType = ItemType.Photo;
                 return;
             }
-            // The checks run in priority order, so a logger flagged as both moved and swapped is
+            // The checks run in priority order: a new site (marked on the lift-and-shift map, so
+            // also a move) comes first, and a logger flagged as both moved and swapped is
             // reported as LiftAndShift.
-            if (logger.IsFromMove)
+            if (logger.IsNewSite)
+                UploadType = ItemType.NewSite;
+            else if (logger.IsFromMove)
                 UploadType = ItemType.LiftAndShift;
             else if (logger.IsFromSwap)
                 UploadType = ItemType.Swap;
-            else if (logger.IsNewSite)
-                UploadType = ItemType.NewSite;
             else
                 UploadType = ItemType.NewInstall;
         }

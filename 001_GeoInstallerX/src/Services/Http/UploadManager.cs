@@ -154,11 +154,13 @@ namespace GeoInstallerX.Services.Http
         /// </summary>
         private UploadResult UploadInstall(LoggerInfo deployment)
         {
+            // A new site is marked on the lift-and-shift map, so it is a move as well; the new
+            // site is what the server must create.
             string installType;
-            if (deployment.IsFromMove)
-                installType = UploadResult.ItemType.LiftAndShift.ToString();
-            else if (deployment.IsNewSite)
+            if (deployment.IsNewSite)
                 installType = UploadResult.ItemType.NewSite.ToString();
+            else if (deployment.IsFromMove)
+                installType = UploadResult.ItemType.LiftAndShift.ToString();
             else
                 installType = UploadResult.ItemType.NewInstall.ToString();
 
