@@ -305,7 +305,7 @@ namespace GeoInstallerX
             return TranslatedText.serverTranslationUnrecognisedResponse + code;
         }
 
-        private static string ElementText(XmlDocument doc, string element)
+        internal static string ElementText(XmlDocument doc, string element)
         {
             var nodes = doc.GetElementsByTagName(element);
             return nodes.Count > 0 ? nodes[0].InnerText.Trim() : null;

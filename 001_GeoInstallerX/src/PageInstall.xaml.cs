@@ -852,7 +852,7 @@ namespace GeoInstallerX
             Credentials.listOfDmas = listOfDmasTemp;
         }
 
-        private static string GetDmaLabel(Credentials.DmaAccountContent content)
+        internal static string GetDmaLabel(Credentials.DmaAccountContent content)
         {
             // For example, "North" with description "Zone 1" gives "North (Zone 1)". An empty
             // description gives just "North".

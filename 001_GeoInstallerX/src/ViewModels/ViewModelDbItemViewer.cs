@@ -299,11 +299,7 @@ namespace GeoInstallerX.ViewModels
         private static string GetDmaName(int dmaId)
         {
             var dma = Credentials.listOfDmas?.Find(item => item.id == dmaId.ToString());
-            if (dma == null)
-            {
-                return TranslatedText.labelUnknown;
-            }
-            return dma.name + (string.IsNullOrEmpty(dma.description) ? string.Empty : $" ({dma.description})");
+            return dma == null ? TranslatedText.labelUnknown : PageInstall.GetDmaLabel(dma);
         }
 
         /// <summary>

@@ -2,11 +2,11 @@ using System;
 
 namespace LANLAVIO.DataCore.Resources.Deployment
 {
+  /// <summary>
+  /// A site as the server holds it after a swap, with the logger now on it.
+  /// </summary>
   public class SiteDetail
   {
-    /// <summary>
-    /// A site as the server holds it after a swap, with the logger now on it.
-    /// </summary>
     public int SiteId { get; set; }
     public string Name { get; set; }
     public int OwnerId { get; set; }

@@ -1,10 +1,10 @@
 namespace LANLAVIO.DataCore.Resources.Deployment
 {
+  /// <summary>
+  /// Site details to change on the server along with a swap.
+  /// </summary>
   public class SiteDetailUpdate
   {
-    /// <summary>
-    /// Site details to change on the server along with a swap.
-    /// </summary>
     public string Name { get; set; }
     public string Address { get; set; }
     public decimal Latitude { get; set; }

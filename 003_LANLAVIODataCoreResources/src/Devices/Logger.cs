@@ -1,10 +1,10 @@
 namespace LANLAVIO.DataCore.Resources.Devices
 {
+  /// <summary>
+  /// Logger id and SMS number, kept as text.
+  /// </summary>
   public class Logger
   {
-    /// <summary>
-    /// Logger id and SMS number, kept as text.
-    /// </summary>
     public int Id { get; set; }
     public string Sms { get; set; }
   }

@@ -320,9 +320,9 @@ namespace GeoInstallerX.Services.Http
             {
                 var doc = new XmlDocument { XmlResolver = null };
                 doc.LoadXml(reply);
-                success = GetElementText(doc, "result") == RESULT_SUCCESS;
-                serverVersion = GetElementText(doc, "APIVersion");
-                serverMessage = GetElementText(doc, "message");
+                success = Network.ElementText(doc, "result") == RESULT_SUCCESS;
+                serverVersion = Network.ElementText(doc, "APIVersion") ?? string.Empty;
+                serverMessage = Network.ElementText(doc, "message") ?? string.Empty;
             }
             else if (!string.IsNullOrWhiteSpace(reply))
             {
@@ -336,12 +336,6 @@ namespace GeoInstallerX.Services.Http
 
             var translatedMessage = Network.GetMessageDefinitionFromServerResponse(Network.ProcessXmlResponse(reply));
             return new UploadResult(false, smsNumber, logger, address ?? string.Empty, serverVersion, serverMessage, translatedMessage);
-        }
-
-        private static string GetElementText(XmlDocument doc, string elementName)
-        {
-            var nodes = doc.GetElementsByTagName(elementName);
-            return nodes.Count > 0 ? nodes[0].InnerText.Trim() : string.Empty;
         }
 
         private static ApiError DeserializeApiError(string reply)
