@@ -95,12 +95,16 @@ namespace GeoInstallerX.Tests.App
         private static async Task SetDevice(AppDriver app, PageInstall install, string sms)
         {
             var before = install.CurrentPhotos;
+            int lookups = AddressLookups(app);
             app.Answer(sms);
             await app.OnMain(() => install.ListItemTappedCommand.Execute("SmsNumber"));
             var map = await Showing<PageMap>(app);
             await app.OnMain(() => ((IMenuItemController)map.ToolbarItems[0]).Activate());
-            await app.WaitUntil(() => install.CurrentPhotos != null && install.CurrentPhotos != before && app.Shown() is PageInstall, "the device's photo set");
+            await app.WaitUntil(() => install.CurrentPhotos != null && install.CurrentPhotos != before && AddressLookups(app) > lookups && app.Shown() is PageInstall, "the device's photo set and address");
         }
+
+        /// <summary>How often the address lookup's loading dialog has shown: the install page looks the address up after the map.</summary>
+        private static int AddressLookups(AppDriver app) => app.Snapshot().Count(line => line.StartsWith("[page] Location (LoadingPage)"));
 
         private static async Task<PagePhotos> ReopenPhotos(AppDriver app, PageInstall install)
         {
