@@ -74,17 +74,9 @@ namespace GeoInstallerX.Tests.App
             return (install, await ReopenPhotos(app, install));
         }
 
-        /// <summary>Waits for a page of this type to be shown, and gives that page.</summary>
-        private static async Task<T> Showing<T>(AppDriver app) where T : Page
-        {
-            T page = null;
-            await app.WaitUntil(() => (page = app.Shown() as T) != null, "page " + typeof(T).Name);
-            return page;
-        }
-
         private static async Task<PageInstall> NewInstall(AppDriver app)
         {
-            var install = await Showing<PageInstall>(app);
+            var install = await app.WaitForPage<PageInstall>();
             app.Answer("New install");
             await app.OnMain(() => install.ListItemTappedCommand.Execute("InstallType"));
             await app.WaitUntil(() => install.InstallType == "New install", "the install type");
@@ -98,7 +90,7 @@ namespace GeoInstallerX.Tests.App
             int lookups = AddressLookups(app);
             app.Answer(sms);
             await app.OnMain(() => install.ListItemTappedCommand.Execute("SmsNumber"));
-            var map = await Showing<PageMap>(app);
+            var map = await app.WaitForPage<PageMap>();
             await app.OnMain(() => ((IMenuItemController)map.ToolbarItems[0]).Activate());
             await app.WaitUntil(() => install.CurrentPhotos != null && install.CurrentPhotos != before && AddressLookups(app) > lookups && app.Shown() is PageInstall, "the device's photo set and address");
         }
@@ -109,7 +101,7 @@ namespace GeoInstallerX.Tests.App
         private static async Task<PagePhotos> ReopenPhotos(AppDriver app, PageInstall install)
         {
             await app.OnMain(() => install.ListItemTappedCommand.Execute("Photos"));
-            return await Showing<PagePhotos>(app);
+            return await app.WaitForPage<PagePhotos>();
         }
 
         private static Task Done(AppDriver app, PagePhotos page)
@@ -200,7 +192,7 @@ namespace GeoInstallerX.Tests.App
             await app.WaitUntil(() => page.Photos.Count == 1, "the delete");
             await Done(app, page);
             await app.WaitForDialog("at least 2 photos");
-            await Showing<PageInstall>(app);
+            await app.WaitForPage<PageInstall>();
             Assert.Equal("Valve chamber", install.CurrentPhotos.Photos.Single().PhotoName);
         }
 
@@ -225,12 +217,12 @@ namespace GeoInstallerX.Tests.App
             await Tap(app, page, "AddFromPictures");
             await app.WaitUntil(() => page.Photos.Count == 2, "two photos");
             await Done(app, page);
-            await Showing<PageInstall>(app);
+            await app.WaitForPage<PageInstall>();
             Assert.Empty(Rows());
             app.Answer("NW-TEST");
             await app.OnMain(() => install.ListItemTappedCommand.Execute("SiteId"));
             await app.OnMain(() => install.ListItemTappedCommand.Execute("ZoneDma"));
-            var zones = await Showing<PageDropDown>(app);
+            var zones = await app.WaitForPage<PageDropDown>();
             await app.OnMain(() => zones.Descendants().OfType<ListView>().Single().NotifyRowTapped(0, null));
             await app.WaitUntil(() => install.ZoneDma != "---" && install.SiteId == "NW-TEST", "the zone and site ID");
             await app.OnMain(() => install.SaveCommand.Execute(null));
@@ -257,7 +249,7 @@ namespace GeoInstallerX.Tests.App
             if (app.App != null)
                 await app.OnMain(() => app.App.SendSleep());
             await app.Launch();
-            await Showing<PageInstall>(app);
+            await app.WaitForPage<PageInstall>();
         }
 
         /// <summary>The photo table as it was before the 2020-09-15 schema, with the given rows.</summary>
@@ -329,7 +321,7 @@ namespace GeoInstallerX.Tests.App
             var list = database.FindByName<ListView>("listOfDataBaseItems");
             await app.WaitUntil(() => list.ItemsSource?.Cast<object>().Any() == true, "the saved install");
             await app.OnMain(() => list.NotifyRowTapped(0, 0, null));
-            var item = await Showing<PageDatabaseItemViewer>(app);
+            var item = await app.WaitForPage<PageDatabaseItemViewer>();
             var grid = item.FindByName<Grid>("PhotoGrid");
             await app.WaitUntil(() => grid.Children.Count == 2 && app.Shown() == item, "the photo grid");
 
