@@ -182,7 +182,7 @@ namespace GeoInstallerX
             // DateTimeOffset treats a date of unspecified kind as local time, so the cutoff moves
             // by the device's UTC offset.
             var releaseDate = (int)new DateTimeOffset(date).ToUnixTimeSeconds();
-            return serverDateTime < releaseDate;
+            return serverDateTime >= releaseDate;
         }
 
         /// <summary>

@@ -131,7 +131,6 @@ namespace GeoInstallerX.Tests.App
         public async Task DeviceLookupOffersAChooserForSeveralMatchesMergesTheUnsentRecordAndNamesEachRefusal()
         {
             await using var server = await Server("--version", "2.14", "--jsonapi", "false");
-            State(server).ReleaseDate = 1500000000;
             await using var app = await Start(server, ("GEOX_POSITION", "51.5031,-0.1188"));
             SaveOnDevice("447700900002", 1002, move: false, notes: "Old notes");
             var page = await ChooseEnvironmentAndType(app, TranslatedText.EnvironmentTypeCleanWater, TranslatedText.labelInstallTypeNew);

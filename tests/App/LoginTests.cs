@@ -65,7 +65,7 @@ namespace GeoInstallerX.Tests.App
         /// <summary>
         /// Below 2.15 the credentials go to loggerupdateapi.ashx (a 2.14 server has no userapi.ashx); from
         /// 2.23 the user settings go with them. The software lookup table is fetched only from a server
-        /// released before 20 March 2018.
+        /// released on or after 20 March 2018.
         /// </summary>
         [Theory]
         [InlineData("2.14", 1500000000L)]
@@ -89,7 +89,7 @@ namespace GeoInstallerX.Tests.App
             Assert.Equal(4, Credentials.arrayOfPipeMaterial.Length);
             Assert.Equal("3\" (75mm)", Credentials.arrayOfPipeDiametersMetricImperial[0]);
             Assert.Equal("FH (Fire hydrant)", Credentials.arrayOfChamberTypeCodeAndDesc[0]);
-            Assert.Equal(releaseDate < 1521500000, Credentials.arrayOfSoftwareLookup?.Length == 2);
+            Assert.Equal(releaseDate >= 1521500000, Credentials.arrayOfSoftwareLookup?.Length == 2);
 
             var sent = app.ServerState(server).Users.Single(u => u.Username == "alice").Settings;
             var stored = LibrarySQLiteDatabase.GetAllUserSettings();
