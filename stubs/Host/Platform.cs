@@ -146,7 +146,9 @@ namespace GeoInstallerX.Host
                     stored[pair.Key] = new[] { pair.Value.GetType().FullName, Convert.ToString(pair.Value, CultureInfo.InvariantCulture) };
             }
             Directory.CreateDirectory(AppFolder.Path);
-            File.WriteAllText(FilePath, JsonConvert.SerializeObject(stored));
+            // Written whole: a stop that comes while it writes leaves the old file as it was.
+            File.WriteAllText(FilePath + ".tmp", JsonConvert.SerializeObject(stored));
+            File.Move(FilePath + ".tmp", FilePath, true);
             return Task.CompletedTask;
         }
     }

@@ -3,6 +3,7 @@
 // link from another app would be.
 using System;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 
 namespace GeoInstallerX.Host
 {
@@ -23,7 +24,12 @@ namespace GeoInstallerX.Host
             {
                 if (args.Length > 0)
                     AppLink.ParseUriScheme(args[0]);
-                AppHost.StartApp();
+                // A start that fails prints why and ends, as a crashing app does.
+                AppHost.StartApp().ContinueWith(start =>
+                {
+                    Console.WriteLine("[error] " + start.Exception.InnerException);
+                    Environment.Exit(1);
+                }, TaskContinuationOptions.OnlyOnFaulted);
             });
             AppHost.Loop.RunHere();
         }

@@ -207,7 +207,7 @@ namespace Server
                     int Hex(int at) => Convert.ToInt32(reading.Substring(at, 2), 16);
                     var serial = ((Hex(12) << 16) | (Hex(2) << 8) | Hex(4)).ToString(CultureInfo.InvariantCulture);
                     var logger = s.Loggers.FirstOrDefault(l => l.Serial == serial && tree.Contains(l.Owner));
-                    if (logger != null && Hex(18) is >= 1 and <= 12 && Hex(20) is >= 1 and <= 28 && Hex(22) < 24 && Hex(24) < 60)
+                    if (logger != null && Hex(18) is >= 1 and <= 12 && Hex(20) >= 1 && Hex(20) <= DateTime.DaysInMonth(2000 + Hex(16), Hex(18)) && Hex(22) < 24 && Hex(24) < 60)
                     {
                         logger.LastCallIn = new DateTime(2000 + Hex(16), Hex(18), Hex(20), Hex(22), Hex(24), 0).ToString(ServerState.TIME_FORMAT);
                     }

@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
@@ -21,6 +23,44 @@ namespace GeoInstallerX.Tests.App
             await app.WaitForPage<PageLogIn>();
             await Task.Delay(500);
             Assert.Single(app.Dialogs, d => d.Title.Contains("Privacy"));
+        }
+
+        /// <summary>
+        /// The host as a program of its own: the notice accepted before a stop (the SIGTERM that dotnet run passes on)
+        /// does not come back at the next start, and a start whose properties cannot be read prints why and ends.
+        /// </summary>
+        [Fact]
+        public async Task HostKeepsTheAcceptedNoticeAcrossAStopAndAFailedStartEnds()
+        {
+            var home = Path.Combine(Path.GetTempPath(), "geox-test-" + Guid.NewGuid().ToString("N"));
+            Assert.Contains("Privacy", await RunHost(home, "-> Accept"));
+            Assert.DoesNotContain("Privacy", await RunHost(home, "(NavigationPage)"));
+
+            File.WriteAllText(Path.Combine(home, "Documents", "properties.json"), "");
+            Assert.Contains("[error]", await RunHost(home, null));
+        }
+
+        /// <summary>Runs the built host in HOME with its input ended (a dialog gets its first button) and gives what it printed:
+        /// it is stopped a second after it prints the line given, or, with none, left to end by itself.</summary>
+        private static async Task<string> RunHost(string home, string stopAfter)
+        {
+            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Host.dll")) { RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.Environment["HOME"] = home;
+            using var host = Process.Start(start);
+            host.StandardInput.Close();
+            var output = "";
+            while (stopAfter != null && await host.StandardOutput.ReadLineAsync() is string line && !line.Contains(stopAfter))
+                output += line + "\n";
+            if (stopAfter != null)
+            {
+                await Task.Delay(1000);
+                Process.Start("kill", "-TERM " + host.Id).WaitForExit();
+            }
+            var rest = host.StandardOutput.ReadToEndAsync();
+            var ended = host.WaitForExit(30000);
+            if (!ended) host.Kill();
+            Assert.True(ended, "the host ended");
+            return output + await rest;
         }
 
         [Fact]

@@ -46,11 +46,13 @@ namespace GeoInstallerX.Tests.Client
         }
 
         private readonly HttpClient client = new HttpClient();
+        private readonly Started started;
         private readonly string url;
         private readonly string file = Path.GetTempFileName();
 
         public ServerTests(Started started)
         {
+            this.started = started;
             url = started.Server.Urls.First();
             File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
         }
@@ -170,13 +172,15 @@ namespace GeoInstallerX.Tests.Client
         }
 
         [Fact]
-        public async Task PostMessageDataAsync_IsAcceptedWithoutABody()
+        public async Task PostMessageDataAsync_IsAcceptedWithoutABodyAndSetsTheLoggersLastCallIn()
         {
-            var message = new MessageData { new DataMessage { LoggerSerial = 1193046, LeakLevel = 20, Time = new DateTime(2024, 6, 1, 8, 30, 0) } };
+            var message = new MessageData { new DataMessage { LoggerSerial = 1193046, LeakLevel = 20, Time = new DateTime(2024, 1, 30, 8, 30, 0) } };
             var result = await client.PostMessageDataAsync(url, await Token(), message);
             Assert.True(result.IsSuccessful);
             Assert.Equal(HttpStatusCode.NoContent, result.HttpStatus);
             Assert.False(result.HasContent);
+            var state = (global::Server.ServerState)started.Server.Services.GetService(typeof(global::Server.ServerState));
+            Assert.Equal("2024-01-30 08:30:00", state.Loggers.Single(l => l.Serial == "1193046").LastCallIn);
         }
 
         [Fact]
