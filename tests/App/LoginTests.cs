@@ -218,31 +218,6 @@ namespace GeoInstallerX.Tests.App
 
         private static void Tap(View view) => ((TapGestureRecognizer)view.GestureRecognizers[0]).SendTapped(view);
 
-        [Fact]
-        public async Task LoginAsADialogCompletesTheCallersTaskTrueOnLoginAndFalseOnCancel()
-        {
-            await using var app = await AppDriver.Start();
-            await app.LogIn();
-
-            var dialog = await app.OnMain(() => new PageLogIn(true));
-            var result = await app.OnMain(() => dialog.ShowDialog(false));
-            await app.WaitUntil(() => app.Shown() == dialog, "the login dialog");
-            await app.OnMain(() =>
-            {
-                dialog.FindByName<Entry>("FieldPassword").Text = "alice123";
-                dialog.Descendants().OfType<Button>().First().SendClicked();
-            });
-            Assert.True(await result);
-            await app.WaitUntil(() => app.Shown() is PageInstall, "the tabs again");
-
-            dialog = await app.OnMain(() => new PageLogIn(true));
-            result = await app.OnMain(() => dialog.ShowDialog(false));
-            await app.WaitUntil(() => app.Shown() == dialog, "the login dialog");
-            await app.OnMain(() => Tap(dialog.Descendants().OfType<Label>().Single(l => l.IsVisible && l.Text == TranslatedText.genericButtonCancel)));
-            Assert.False(await result);
-            await app.WaitUntil(() => app.Shown() is PageInstall, "the tabs again");
-        }
-
         [Theory]
         [InlineData("toolbar")]
         [InlineData("options")]

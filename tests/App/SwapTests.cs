@@ -97,6 +97,23 @@ namespace GeoInstallerX.Tests.App
             await app.WaitForPage<PageLoggerSwap>();
         }
 
+        /// <summary>Saves the swap of the old logger for the new one without sending it.</summary>
+        private static async Task SaveSwap(AppDriver app, PageLoggerSwap page)
+        {
+            Helpers.Settings.UploadOnSaveSettings = false;
+            await EnterBoth(app, page);
+            await Swap(app, page);
+            await app.WaitForDialog(TranslatedText.deviceSwapInfoSaveSuccess);
+        }
+
+        /// <summary>Sends what is unsent from the database tab's toolbar.</summary>
+        private static Task UploadUnsent(AppDriver app) => app.OnMain(() =>
+        {
+            var tabs = (PageTabs)((NavigationPage)app.App.MainPage).CurrentPage;
+            tabs.CurrentPage = tabs.pageDatabase;
+            ((IMenuItemController)tabs.ToolbarItems.First(t => t.Text == TranslatedText.toolbarReadUploadUnsent)).Activate();
+        });
+
         private static async Task ConfirmMap(AppDriver app)
         {
             var map = await app.WaitForPage<PageMap>();
@@ -236,15 +253,46 @@ namespace GeoInstallerX.Tests.App
             Assert.Equal("---", await app.OnMain(() => Cell(page, TranslatedText.deviceSwapFieldOldSms).SubText));
         }
 
+        /// <summary>A saved swap sent after the deployment token has expired asks for the login again: the swap follows a login, and stays unsent after Cancel.</summary>
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task SwapSentAfterTheTokenHasExpiredAsksForTheLoginAgain(bool login)
+        {
+            var (app, state, page) = await OpenSwap();
+            await using var _app = app;
+            await SaveSwap(app, page);
+            state.Tokens[Credentials.token] = (state.Tokens[Credentials.token].UserId, DateTime.UtcNow.AddMinutes(-1));
+            await Xamarin.Essentials.SecureStorage.SetAsync(Credentials.TOKEN_EXPIRY_KEY, DateTime.UtcNow.AddMinutes(-1).ToString());
+
+            await UploadUnsent(app);
+            var dialog = await app.WaitForPage<PageLogIn>();
+            await app.OnMain(() =>
+            {
+                if (login)
+                {
+                    dialog.FindByName<Entry>("FieldPassword").Text = "alice123";
+                    dialog.Descendants().OfType<Button>().First().SendClicked();
+                }
+                else
+                {
+                    var cancel = dialog.Descendants().OfType<Label>().Single(l => l.IsVisible && l.Text == TranslatedText.genericButtonCancel);
+                    ((TapGestureRecognizer)cancel.GestureRecognizers[0]).SendTapped(cancel);
+                }
+            });
+
+            await app.WaitForDialog(login ? TranslatedText.dialogInfoSuccessfulUpload : TranslatedText.genericTitleError);
+            Assert.Equal(login ? 503 : 501, state.Sites.First(s => s.Id == 1001).LoggerId);
+            Assert.Equal(login, LibrarySQLiteDatabase.GetItemFromTable<LoggerSwapItem>(NEW).Uploaded);
+            await app.WaitUntil(() => app.Shown() is PageDatabase, "the database tab again");
+        }
+
         [Fact]
         public async Task SavedSwapsUploadLaterAndARefusedOneReachesTheErrorView()
         {
             var (app, state, page) = await OpenSwap();
             await using var _app = app;
-            Helpers.Settings.UploadOnSaveSettings = false;
-            await EnterBoth(app, page);
-            await Swap(app, page);
-            await app.WaitForDialog(TranslatedText.deviceSwapInfoSaveSuccess);
+            await SaveSwap(app, page);
 
             // The same old logger again, on mobile data: asked first, and not sent.
             Helpers.Settings.UploadOnSaveSettings = true;
@@ -260,12 +308,7 @@ namespace GeoInstallerX.Tests.App
 
             Environment.SetEnvironmentVariable("GEOX_NETWORK", "wifi");
             app.Answer(TranslatedText.UploadErrorsViewErrorsLabel);
-            await app.OnMain(() =>
-            {
-                var tabs = (PageTabs)((NavigationPage)app.App.MainPage).CurrentPage;
-                tabs.CurrentPage = tabs.pageDatabase;
-                ((IMenuItemController)tabs.ToolbarItems.First(t => t.Text == TranslatedText.toolbarReadUploadUnsent)).Activate();
-            });
+            await UploadUnsent(app);
             PageUploadErrors errors = null;
             await app.WaitUntil(() => (errors = app.App.MainPage.Navigation.ModalStack.OfType<PageUploadErrors>().FirstOrDefault()) != null, "the upload errors", 30);
 

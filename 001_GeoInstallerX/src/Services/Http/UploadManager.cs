@@ -215,6 +215,13 @@ namespace GeoInstallerX.Services.Http
 
             if (!swapItem.Uploaded)
             {
+                // An expired deployment token is renewed by logging in again in the dialog; a
+                // cancelled login leaves the swap unsent.
+                if (Credentials.UsingNewApi && await Credentials.HasTokenExpiredAsync()
+                    && !await Xamarin.Forms.Device.InvokeOnMainThreadAsync(() => new PageLogIn(true).ShowDialog()))
+                {
+                    return new UploadResult(false, deployment.SmsNumber, deployment, deployment.Address, Credentials.serverVersion);
+                }
                 var reply = await SwapManager.Upload(swapItem, deployment);
                 if (reply != RESULT_SUCCESS)
                 {
