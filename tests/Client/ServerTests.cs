@@ -142,9 +142,12 @@ namespace GeoInstallerX.Tests.Client
         public async Task PostSiteAsync_CreatesTheSite()
         {
             var site = new SiteCreation { SiteInfo = new SiteBase { SiteId = "NW-100", Address = "5 New Road", LatEast = "51.5", LongNorth = "-0.1" } };
+            // This site records leaks only; the next site still starts with every default channel.
+            site.ChannelList.RemoveWhere(channel => channel.ChannelNumber != ChannelNumber.Leak);
             var result = await client.PostSiteAsync(url, await Token(), site);
             Assert.Equal("NW-100", result.Result.SiteId);
             Assert.True(result.Result.Id > 0);
+            Assert.Equal(3, new SiteCreation().ChannelList.Count);
         }
 
         [Fact]

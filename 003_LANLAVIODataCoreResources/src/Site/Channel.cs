@@ -17,8 +17,8 @@ namespace LANLAVIO.DataCore.Resources.Site
     public DateTime? LastDataTime { get; set; }
     public double? LastDataValue { get; set; }
     /// <summary>
-    /// One shared set instance, and SiteCreation uses it as its default. Changing it changes every
-    /// site created with that default. Channel does not override Equals, so the set compares by
+    /// One shared set instance; SiteCreation starts from a copy of it. Changing it changes every
+    /// site created afterwards. Channel does not override Equals, so the set compares by
     /// reference.
     /// </summary>
     public static HashSet<Channel> DefaultChannels { get; } = new HashSet<Channel>

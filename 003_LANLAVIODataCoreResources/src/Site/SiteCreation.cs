@@ -6,9 +6,10 @@ namespace LANLAVIO.DataCore.Resources.Site
   {
     public SiteBase SiteInfo { get; set; }
     /// <summary>
-    /// Defaults to the shared Channel.DefaultChannels instance, not to a copy.
+    /// Defaults to a copy of Channel.DefaultChannels, so a change to one site's list leaves the
+    /// defaults as they are.
     /// </summary>
-    public HashSet<Channel> ChannelList { get; set; } = Channel.DefaultChannels;
+    public HashSet<Channel> ChannelList { get; set; } = new HashSet<Channel>(Channel.DefaultChannels);
     public HashSet<Association> AssociationList { get; set; } = new HashSet<Association>();
   }
 }
