@@ -90,10 +90,12 @@ namespace GeoInstallerX
             if (pages.Contains(page))
             {
                 // Drops the entries below the target until it sits at index 0; the pop below then
-                // discards those above it.
+                // discards those above it. NavigationStack is a copy, so it is read again after
+                // each removal.
                 while (pages[0] != page)
                 {
                     nav.RemovePage(pages[0]);
+                    pages = nav.NavigationStack;
                 }
             }
             else

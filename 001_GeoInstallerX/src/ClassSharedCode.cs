@@ -1452,7 +1452,8 @@ namespace GeoInstallerX
             //Return value if it is a valid input
             if(IsStringDigitsOnly(itemNode.InnerText))
             {
-                _ = double.TryParse(itemNode.InnerText, out output);
+                // The server writes '.' decimals whatever the device's culture.
+                _ = double.TryParse(itemNode.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out output);
                 return;
             }
 
@@ -2197,7 +2198,7 @@ namespace GeoInstallerX
         {
             // Adds the device's current UTC offset. Example at UTC+1: 1,000,000 becomes 1,003,600.
             // The offset is the one in force now, not at the time of the timestamp.
-            return utcTimestamp + (uint)DateTimeOffset.Now.Offset.TotalSeconds;
+            return (uint)(utcTimestamp + (long)DateTimeOffset.Now.Offset.TotalSeconds);
         }
 
         public static async Task<bool> ClearDatabase(Page currentPage, IPhotoRepository photoRepository)

@@ -239,8 +239,8 @@ namespace GeoInstallerX
             }
             var photoRowsDeleted = photoMgr.Photos.Count;
             var photoDeletionSuccess = photoMgr.Commit();
-            //if deletion fails, set to 0;
-            if (!photoDeletionSuccess) { photoRowsDeleted = 0; }
+            //if deletion fails, set to -1, so the check below reports it;
+            if (!photoDeletionSuccess) { photoRowsDeleted = -1; }
 
             //Check
             if ((rowsDeleted > 0 && photoRowsDeleted >= 0) || (rowsDeletedInSwap >= 0))
@@ -395,6 +395,14 @@ namespace GeoInstallerX
 
             //Get latest data
             DownloadFromDatabase();
+
+            // A failed read shows the load error instead of a list.
+            if (listOfDatabaseItemsLoggers == null)
+            {
+                CheckListAndDisplay();
+                Dialogs.DismissLoadingDialog();
+                return;
+            }
 
             //Copy list
             List<LoggerInfo> matchedLoggers = listOfDatabaseItemsLoggers.ToList();

@@ -77,10 +77,9 @@ namespace GeoInstallerX
 					// image.
 					if (imageInBytes == null)
 					{
-						ImageMessage.Text = $"[{ TranslatedText.labelErrorLoadingImage }]";
-
 						Device.BeginInvokeOnMainThread(() =>
 						{
+							ImageMessage.Text = $"[{ TranslatedText.labelErrorLoadingImage }]";
 							ImageMessage.IsVisible = true;
 							ImageTaken.IsVisible = false;
 

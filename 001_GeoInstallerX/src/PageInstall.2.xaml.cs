@@ -66,9 +66,11 @@ namespace GeoInstallerX
                     {
                         SetAddressText(address);
                     }
-                }
 
-                currentLoggerInfo.Address = address;
+                    // Only a found address is stored; a failed lookup or a message keeps the
+                    // address the record holds.
+                    currentLoggerInfo.Address = address;
+                }
             }
             #endregion
         }
@@ -104,6 +106,13 @@ namespace GeoInstallerX
                     if (result.Text.Contains(','))
                     {
                         barcodeContents = result.Text.Split(',');
+
+                        // A label without the SMS slot cannot be read by position.
+                        if (barcodeContents.Length < 3)
+                        {
+                            OnCheckFailed(TranslatedText.genericTitleScan, TranslatedText.dialogErrorScanBarcode);
+                            return;
+                        }
 
                         string smsNumber = barcodeContents[2];
                         string serial = barcodeContents[1];
@@ -449,8 +458,8 @@ namespace GeoInstallerX
                 // Both the raw "$autositeid$" marker and its display form mean the ID should be
                 // regenerated. It becomes the prefix plus the database site id when generation is
                 // on. For example, prefix "ST" and id 42 give "ST42".
-                if (databasedInstall.SiteId.Equals("$autositeid$") ||
-                               databasedInstall.SiteId.Equals($"[{TranslatedText.siteDetailsSiteIdAuto}]"))
+                if (databasedInstall.SiteId == "$autositeid$" ||
+                               databasedInstall.SiteId == $"[{TranslatedText.siteDetailsSiteIdAuto}]")
                 {
                     currentLoggerInfo.SiteId = TextClean(Settings.SiteIdPrefixSettings);
                     currentLoggerInfo.SiteId +=

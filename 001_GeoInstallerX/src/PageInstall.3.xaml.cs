@@ -445,7 +445,7 @@ namespace GeoInstallerX
                 #region take photos check
                 // The photo count is checked only after every field check has passed.
                 var minNumberOfPhotos = PageTabs.minNumberOfPhotosToTake;
-                if (CurrentPhotos.Photos.Count < minNumberOfPhotos)
+                if ((CurrentPhotos?.Photos.Count ?? 0) < minNumberOfPhotos)
 			    {
 				    Dialogs.InfoDialogShow(
 					    this,

@@ -448,7 +448,8 @@ namespace GeoInstallerX
                 case DetailsItemId.PumpingStation:
                     // Tapping the row toggles the flag directly, without the checkbox handler.
                     IsPumpingStation = !IsPumpingStation;
-                    OnPropertyChanged(nameof(IsPumpingStation));
+                    // This handler runs on a pool thread, so the binding is told on the main thread.
+                    Device.BeginInvokeOnMainThread(() => OnPropertyChanged(nameof(IsPumpingStation)));
                     break;
                 case DetailsItemId.SiteNotes:
                     await ShowEntryDialog(TranslatedText.labelSiteNotes, SiteNotes, SetSiteNotesText, false);
@@ -730,7 +731,7 @@ namespace GeoInstallerX
                             
                             // Select the list item corresponding to the user's selection.
                             var deviceTypeSelected = listOfDeviceTypes[index];
-                            var siteDetails = listOfSiteDetails.Find(item => item.SmsNumber.Contains(deviceTypeSelected.smsNumber));
+                            var siteDetails = listOfSiteDetails.Find(item => item.SmsNumber == deviceTypeSelected.smsNumber);
 
                             tcs.TrySetResult(siteDetails);
                         });

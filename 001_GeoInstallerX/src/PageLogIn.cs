@@ -527,7 +527,7 @@ namespace GeoInstallerX {
                     foreach (UserSetting us in l) {
                         if (us.Uploaded == false) {
                             output += "&settingname=LGIT_" + us.Key;
-                            output += "&settingvalue=" + us.Value;
+                            output += "&settingvalue=" + Network.PrepareUrl(us.Value);
                         }
                         // Matching is by value alone, across all keys, so the same text under
                         // another key also counts as present.
@@ -557,7 +557,7 @@ namespace GeoInstallerX {
                     Uploaded = true,
                 };
                 output += "&settingname=LGIT_" + usSettingsUrl.Key;
-                output += "&settingvalue=" + usSettingsUrl.Value;
+                output += "&settingvalue=" + Network.PrepareUrl(usSettingsUrl.Value);
                 LibrarySQLiteDatabase.InsertOrUpdate(usSettingsUrl);
             }
             if (!installNameAlreadyExists) {
@@ -570,7 +570,7 @@ namespace GeoInstallerX {
                     Uploaded = true,
                 };
                 output += "&settingname=LGIT_" + usSettingsInstall.Key;
-                output += "&settingvalue=" + usSettingsInstall.Value;
+                output += "&settingvalue=" + Network.PrepareUrl(usSettingsInstall.Value);
                 LibrarySQLiteDatabase.InsertOrUpdate(usSettingsInstall);
             }
             if (!storageNameAlreadyExists) {
@@ -583,7 +583,7 @@ namespace GeoInstallerX {
                     Uploaded = true,
                 };
                 output += "&settingname=LGIT_" + usSettingsStorage.Key;
-                output += "&settingvalue=" + usSettingsStorage.Value;
+                output += "&settingvalue=" + Network.PrepareUrl(usSettingsStorage.Value);
                 LibrarySQLiteDatabase.InsertOrUpdate(usSettingsStorage);
             }
 

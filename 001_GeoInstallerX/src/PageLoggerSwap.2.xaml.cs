@@ -32,7 +32,8 @@ namespace GeoInstallerX
 				return false;
 			}
 
-			if (await ValidateSmsNumber(number))
+			var isValid = await ValidateSmsNumber(number);
+			if (isValid)
 			{
 				// The old device must belong to a site (SiteIdDatabase non-zero); the new device
 				// is accepted without that rule.
@@ -40,7 +41,8 @@ namespace GeoInstallerX
 					return true;
 			}
 
-			if (_isFromOldSmsTap && _oldSiteSummary.SiteIdDatabase == 0)
+			// A number that failed validation has had its own message already.
+			if (isValid && _isFromOldSmsTap && _oldSiteSummary.SiteIdDatabase == 0)
 				InfoDialogShow(TranslatedText.genericTitleError, TranslatedText.dialogErrorNotOnSite);
 
 			// Any failure clears the details of the side being scanned, so stale site data is not

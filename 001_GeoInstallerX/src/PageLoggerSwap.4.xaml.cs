@@ -36,10 +36,14 @@ namespace GeoInstallerX
             {
                 return;
             }
+            // Set before the permission check is awaited, so a second call made meanwhile
+            // returns above.
+            PageTabs.isAcquiringPosition = true;
 
             var status = await ClassSharedCode.ValidatePermissionsAsync(false, true, false, false);
             if (!status.HasFlag(PermissionState.LocationEnabled))
             {
+                PageTabs.isAcquiringPosition = false;
                 Dialogs.InfoDialogShow(this, TranslatedText.genericTitleLocation, TranslatedText.loginDialogErrorPermissionsRequired);
                 return;
             }
@@ -49,7 +53,6 @@ namespace GeoInstallerX
 
             Dialogs.LoadingDialogShow(TranslatedText.genericTitleLocation, TranslatedText.dialogLoadingLocation, CancelLocationAcquisition);
 
-            PageTabs.isAcquiringPosition = true;
             Position position = null;
             try
             {

@@ -451,8 +451,9 @@ namespace GeoInstallerX
         private bool AreAllDetailsFilledIn()
         {
             // The same-number check compares the displayed subheaders, not the resolved SMS
-            // numbers.
-            if (_viewModelOldNumber.SubHeader.Equals(_viewModelNewNumber.SubHeader))
+            // numbers. Two unset numbers are left to the empty-number check below.
+            if (_viewModelOldNumber.SubHeader.Equals(_viewModelNewNumber.SubHeader) &&
+                !ClassSharedCode.IsStringNullOrDefault(_viewModelOldNumber.SubHeader))
             {
                 InfoDialogShow(TranslatedText.deviceSwapPageTitle, TranslatedText.deviceSwapErrorSameSms);
                 return false;
@@ -706,6 +707,13 @@ namespace GeoInstallerX
                     if (result.Text.Contains(','))
                     {
                         barcodeContents = result.Text.Split(',');
+
+                        // A label without the SMS slot cannot be read by position.
+                        if (barcodeContents.Length < 3)
+                        {
+                            CheckFailed(TranslatedText.genericTitleScan, TranslatedText.dialogErrorScanBarcode);
+                            return;
+                        }
 
                         // Blanking the third field makes a scan that carries an SMS number follow
                         // the serial-number path.

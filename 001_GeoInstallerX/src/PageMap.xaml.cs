@@ -43,10 +43,11 @@ namespace GeoInstallerX
         private readonly ToolbarItem toolbarSitesShow;
         private readonly ToolbarItem toolbarMapType;
 
-        private IList<SiteDetails> listOfLocalSites;
+        private IList<SiteDetails> listOfLocalSites = new List<SiteDetails>();
         private Xamarin.Forms.Maps.MapSpan currentRegion;
         private bool showingAllSites;
         private Timer pinRefreshTimer;
+        private readonly object refreshLock = new object();
         private List<SiteDetails> allSites;
         private List<LoggerInfo> recentDbDeployments;
 
@@ -215,10 +216,9 @@ namespace GeoInstallerX
                 ListOfDatabaseItems = new List<Pin>();
             }
 
-            // AddNewPin ignores a null or blank label, and then First() below has nothing to
-            // return.
+            // AddNewPin ignores a null or blank label, and then there is no pin to show.
             AddNewPin(SinglePinShow.Position.Latitude, SinglePinShow.Position.Longitude, SinglePinShow.Label, "0000", SinglePinShow.Address);
-            AddNewPinToMap(ListOfDatabaseItems.First());
+            AddNewPinToMap(ListOfDatabaseItems.FirstOrDefault());
 
             ZoomToAllPins();
         }
@@ -278,7 +278,10 @@ namespace GeoInstallerX
                 else
                 {
                     pinRefreshTimer?.Dispose();
-                    pinRefreshTimer = new Timer(TimerElapsed, null, 300, Timeout.Infinite);
+                    // Made without a due time so that the timer is its own state, and the
+                    // callback disposes the timer that fired rather than a newer one.
+                    pinRefreshTimer = new Timer(TimerElapsed);
+                    pinRefreshTimer.Change(300, Timeout.Infinite);
                 }
             }
         }
@@ -287,20 +290,25 @@ namespace GeoInstallerX
         {
             RefreshSites();
 
-            pinRefreshTimer.Dispose();
+            ((Timer)state).Dispose();
         }
 
         private void RefreshSites()
         {
             Task.Run(() =>
             {
-                // true re-centres CenterPosition on the visible region, so the radius filter
-                // follows the panned map.
-                GetSitesWithinRadius(true);
-                AddAppDeploymentsToListOfSites();
-                // false updates pins in place instead of clearing and re-zooming, which would move
-                // the map under the user.
-                DisplayLocalSites(false);
+                // One refresh at a time, so refreshes from quick region changes do not replace
+                // and add to the list together.
+                lock (refreshLock)
+                {
+                    // true re-centres CenterPosition on the visible region, so the radius filter
+                    // follows the panned map.
+                    GetSitesWithinRadius(true);
+                    AddAppDeploymentsToListOfSites();
+                    // false updates pins in place instead of clearing and re-zooming, which would
+                    // move the map under the user.
+                    DisplayLocalSites(false);
+                }
             });
         }
 
@@ -408,6 +416,11 @@ namespace GeoInstallerX
             const double loweredBy = 1.5d;
 
             Xamarin.Forms.Maps.MapSpan region = MapView.VisibleRegion ?? currentRegion;
+            if (region == null)
+            {
+                ShowInfoDialog(TranslatedText.mapDialogErrorNullRegion);
+                return;
+            }
             // The search reaches 1.5 times the visible radius. With 400 m visible, sites within
             // 600 m of the centre are kept, so some just off-screen are already pinned when
             // panning.
@@ -419,12 +432,6 @@ namespace GeoInstallerX
             {
                 if (getNewPosition)
                 {
-                    if (region == null)
-                    {
-                        ShowInfoDialog(TranslatedText.mapDialogErrorNullRegion);
-                        return;
-                    }
-
                     CenterPosition = region.Center;
                 }
 
@@ -496,6 +503,11 @@ namespace GeoInstallerX
             }
 
             Xamarin.Forms.Maps.MapSpan region = MapView.VisibleRegion ?? currentRegion;
+            // Without a region there is no radius; GetSitesWithinRadius has already said so.
+            if (region == null)
+            {
+                return;
+            }
             int radius = (int)(region.Radius.Meters * loweredBy);
 
             // Oldest first, so when two deployments share an SMS number, the newest one's values
@@ -539,6 +551,9 @@ namespace GeoInstallerX
 
         private void DisplayLocalSites(bool zoom = true)
         {
+            // The main thread reads a copy, since a later refresh may replace or add to the list
+            // before this runs.
+            var sites = listOfLocalSites?.ToList();
             Device.BeginInvokeOnMainThread(() =>
             {
                 if (zoom)
@@ -547,11 +562,11 @@ namespace GeoInstallerX
                     MapView.ExtendedPins.Clear();
                 }
                 
-                if (listOfLocalSites != null && listOfLocalSites.Count > 0)
+                if (sites != null && sites.Count > 0)
                 {
                     IList<Pin> currentPins = MapView.Pins;
 
-                    foreach (SiteDetails site in listOfLocalSites)
+                    foreach (SiteDetails site in sites)
                     {
                         // Positions are compared as exact doubles. A site moved even slightly gets
                         // a new pin, and the old one is removed below.
@@ -576,7 +591,7 @@ namespace GeoInstallerX
                         {
                             // A pin is kept while any site in the list still has exactly its
                             // position.
-                            bool shouldRemove = !listOfLocalSites.Any(site => site.SiteLatitude == pin.Position.Latitude && site.SiteLongitude == pin.Position.Longitude);
+                            bool shouldRemove = !sites.Any(site => site.SiteLatitude == pin.Position.Latitude && site.SiteLongitude == pin.Position.Longitude);
 
                             if (shouldRemove)
                             {

@@ -166,6 +166,24 @@ namespace GeoInstallerX.Tests.App
         }
 
         [Fact]
+        public async Task DeviceWhoseSavedRecordHasNoSiteIdTakesTheSitesDatabaseId()
+        {
+            await using var server = await Server();
+            await using var app = await Start(server, ("GEOX_POSITION", "51.5031,-0.1188"));
+            // A swap saved without the site update leaves its new logger's record without a site ID.
+            LibrarySQLiteDatabase.InsertOrUpdateLoggerInfo(new Models.LoggerInfo
+            {
+                SmsNumber = "447700900002", SiteIdDatabase = 1002, InstallAccountId = Credentials.installAccountNameId, IsFromSwap = true, PosixTime = ClassSharedCode.GetUtcUnixTimestamp(),
+            });
+            var page = await ChooseEnvironmentAndType(app, TranslatedText.EnvironmentTypeCleanWater, TranslatedText.labelInstallTypeNew);
+            app.Answer("447700900002");
+            await Tap(app, page, "SmsNumber");
+            var map = await app.WaitForPage<PageMap>();
+            await app.OnMain(() => ((IMenuItemController)map.ToolbarItems.Single(t => t.Text == TranslatedText.mapToolbarSet)).Activate());
+            await Filled(app, page, () => page.SmsNumber == "447700900002" && page.SiteId == "1002");
+        }
+
+        [Fact]
         public async Task WasteWaterInstallInChinaSkipsTheMapKeepsTheTypedAddressAndSendsChamberDetailsInTheNotes()
         {
             await using var server = await Server();
@@ -187,6 +205,10 @@ namespace GeoInstallerX.Tests.App
             app.Answer(TranslatedText.GenericLabelNo);
             await Tap(app, page, "GpsData");
             await app.WaitForDialog(TranslatedText.dialogWarningOverwriteAddress);
+            // A lookup that fails keeps the typed address too.
+            Environment.SetEnvironmentVariable("GEOX_GEOCODER_URL", "http://127.0.0.1:1");
+            await Tap(app, page, "GpsData");
+            await app.WaitForDialog(TranslatedText.dialogErrorAddressInternetFail);
             await ChooseDma(app, page, "DMA12 (Riverside)");
             await Enter(app, page, "ChamberLength", "1200");
             await Enter(app, page, "ChamberWidth", "600");

@@ -76,6 +76,22 @@ namespace GeoInstallerX.Tests.App
         }
 
         [Fact]
+        public async Task AllSitesWhenTheServerCannotBeReachedStillPinsTheSavedInstallsAroundThePosition()
+        {
+            await using var app = await AppDriver.Start(("GEOX_POSITION", AtStationRoad));
+            await using var server = global::Server.DataServer.Build(new[] { "--urls", "http://127.0.0.1:0" });
+            await server.StartAsync();
+            await app.LogIn(server: server.Urls.First());
+            SaveInstall("447700900003", "Near", Day2, siteId: "NW-009", lat: 51.5020, lon: -0.1210);
+            await server.StopAsync();
+
+            var map = await ShowAllSites(app);
+            await app.WaitForDialog(TranslatedText.serverExceptionConnectionFail);
+            await app.WaitUntil(() => map.FindByName<MapExtension>("MapView").Pins.Count == 1, "the saved install's pin");
+            Assert.Equal(new[] { "NW-009" }, await Pins(app, map));
+        }
+
+        [Fact]
         public async Task MapTypeIsChosenFromTheToolbar()
         {
             await using var app = await AppDriver.Start();

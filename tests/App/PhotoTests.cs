@@ -298,6 +298,38 @@ namespace GeoInstallerX.Tests.App
             }
         }
 
+        /// <summary>
+        /// The app's folder used to be on the shared storage. Its files move to the app's own folder,
+        /// and the old folder goes, with a subfolder that still holds the old copy of a file the app's
+        /// folder already has.
+        /// </summary>
+        [Fact]
+        public async Task ScopedStorageMigrationMovesTheOldFolderAndRemovesItWithItsSubfolders()
+        {
+            var app = AppDriver.Prepare();
+            await using var _ = app;
+            await Xamarin.Essentials.SecureStorage.SetAsync(Credentials.TOKEN_EXPIRY_KEY, DateTime.Now.AddHours(1).ToString());
+            var shared = Directory.CreateDirectory(Path.Combine(app.Home, "shared")).FullName;
+            var old = Directory.CreateDirectory(Path.Combine(shared, "Documents", "photos")).Parent.FullName;
+            File.WriteAllText(Path.Combine(old, "notes.csv"), "old notes");
+            File.WriteAllText(Path.Combine(old, "photos", "a.jpg"), "old copy");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(app.DataFolder, "photos")).FullName, "a.jpg"), "newer");
+            Environment.SetEnvironmentVariable("EXTERNAL_STORAGE", shared);
+            Credentials.NeedLoginAtStartup = false;
+            try
+            {
+                await StartWithNewRunner(app);
+                Assert.False(Directory.Exists(old));
+                Assert.Equal(("old notes", "newer"), (File.ReadAllText(Path.Combine(app.DataFolder, "notes.csv")), File.ReadAllText(Path.Combine(app.DataFolder, "photos", "a.jpg"))));
+                Assert.True(Plugin.Settings.CrossSettings.Current.GetValueOrDefault("Migration:2.19.0:ScopedStorageMigration", false));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("EXTERNAL_STORAGE", null);
+                Credentials.NeedLoginAtStartup = true;
+            }
+        }
+
         [Fact]
         public async Task PhotoViewerShowsThePhotoResizedToTheScreenItsInfoAndAMissingOne()
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -125,8 +126,23 @@ namespace GeoInstallerX.Tests.App
             Assert.InRange(Helpers.Settings.TimeOfLastServerSync, (int)ClassSharedCode.GetLocalUnixTimestamp() - 120, (int)ClassSharedCode.GetLocalUnixTimestamp());
         }
 
+        /// <summary>Runs the test on a phone that writes decimals with a comma; the server writes them with a point.</summary>
+        private static async Task OnACommaDecimalPhone(Func<Task> test)
+        {
+            var culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                await test();
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = culture;
+            }
+        }
+
         [Fact]
-        public async Task SyncOf300SitesStreamsThemWithoutAsking()
+        public Task SyncOf300SitesStreamsThemWithoutAsking() => OnACommaDecimalPhone(async () =>
         {
             await using var app = await AppDriver.Start();
             // 298 generated sites and NW-001, NW-002 make 300 loggers: the large download manager, no question.
@@ -135,7 +151,9 @@ namespace GeoInstallerX.Tests.App
             await app.WaitForDialog(TranslatedText.settingsDialogInfoSyncSuccess, 60);
             Assert.Equal(301, StoredSites().Count);
             Assert.DoesNotContain(app.Dialogs, d => d.Message == string.Format(TranslatedText.settingsSyncPromptSiteCount, 300));
-        }
+            var site = StoredSites().Single(s => s.SiteId == "NW-001");
+            Assert.Equal((51.5012, -0.1203), (site.SiteLatitude, site.SiteLongitude));
+        });
 
         [Fact]
         public async Task SyncOnMobileDataAsksFirstAndOfflineShowsTheNoInternetError()
@@ -231,6 +249,19 @@ namespace GeoInstallerX.Tests.App
         }
 
         [Fact]
+        public async Task LabelsWithoutTheSmsFieldAreRefusedOnTheInstallAndSwapTabs()
+        {
+            await using var app = await AppDriver.Start(("GEOX_SCAN", "PN1,1193046"));
+            await app.LogIn();
+            await ScanOnInstall(app);
+            await app.WaitForDialog(TranslatedText.dialogErrorScanBarcode);
+
+            var oldSms = await ScanOnSwap(app);
+            await app.WaitUntil(() => app.Dialogs.Count(d => d.Message == TranslatedText.dialogErrorScanBarcode) == 2, "the swap tab's error");
+            Assert.Equal("---", await app.OnMain(oldSms));
+        }
+
+        [Fact]
         public async Task CameraPermissionDeniedStopsBeforeTheScanner()
         {
             await using var app = await AppDriver.Start(("GEOX_SCAN", "1193047"));
@@ -260,7 +291,7 @@ namespace GeoInstallerX.Tests.App
         }
 
         [Fact]
-        public async Task ScanSearchWithAnOldSyncOffersItAndWithoutALocalMatchSearchesOnline()
+        public Task ScanSearchWithAnOldSyncOffersItAndWithoutALocalMatchSearchesOnline() => OnACommaDecimalPhone(async () =>
         {
             await using var app = await AppDriver.Start();
             await app.LogIn();
@@ -275,7 +306,9 @@ namespace GeoInstallerX.Tests.App
             await Search(app, search, "447700900002");
             await app.WaitForDialog(TranslatedText.scanSearchDialogPromptSearchOnline);
             Assert.Equal("NW-002", Assert.Single(await WaitForResults(app, search)).SiteId);
-        }
+            var stored = StoredSites().Single(s => s.SiteId == "NW-002");
+            Assert.Equal((51.5031, -0.1188), (stored.SiteLatitude, stored.SiteLongitude));
+        });
 
         [Fact]
         public async Task ScanSearchWithMoreThan20MatchesAsksBeforeListing()

@@ -60,9 +60,9 @@ namespace GeoInstallerX.Migrations
                         File.Delete(Path.Combine(storagePath, file));
                     }
                 }
-                // A non-recursive delete throws if subdirectories remain. That fails the
-                // migration, which is then retried on the next launch.
-                Directory.Delete(storagePath);
+                // Subfolders can still hold old copies of files the app's folder already has,
+                // so they go with it.
+                Directory.Delete(storagePath, true);
             }
         }
     }

@@ -62,8 +62,8 @@ namespace GeoInstallerX.ViewModels
         {
             get
             {
-                // A zero in either coordinate counts as no position and shows nothing.
-                if (_latitude == 0 || _longitude == 0) return string.Empty;
+                // A zero or unset (NaN) coordinate counts as no position and shows nothing.
+                if (double.IsNaN(_latitude) || double.IsNaN(_longitude) || _latitude == 0 || _longitude == 0) return string.Empty;
                 return $"{_latitude}, {_longitude}";
             }
         }

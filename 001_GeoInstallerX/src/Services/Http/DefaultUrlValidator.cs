@@ -45,7 +45,9 @@ namespace GeoInstallerX.Services.Http
             var strippedUri = new Uri(strippedUrl);
             if (strippedUri.Segments.Count() > 0 && !strippedUri.AbsolutePath.Equals("/"))
             {
-                int pathStart = strippedUrl.IndexOf(strippedUri.AbsolutePath);
+                // The path is looked for after "scheme://", so a host that starts with the same
+                // text as the path is not taken for it.
+                int pathStart = strippedUrl.IndexOf(strippedUri.AbsolutePath, strippedUri.Scheme.Length + Uri.SchemeDelimiter.Length);
                 if (pathStart > -1)
                 {
                     strippedUrl = strippedUrl.Substring(0, pathStart);

@@ -79,7 +79,7 @@ namespace GeoInstallerX.Services.Http
                 foreach (var siteDetails in toStore.GetConsumingEnumerable())
                 {
                     ClassSharedCode.DisplayUploadingMessage(TranslatedText.settingsLoadingSyncState,
-                        string.Format(TranslatedText.settingsLoadingSyncStatus, currentItem++));
+                        string.Format(TranslatedText.settingsLoadingSyncStatus, Interlocked.Increment(ref currentItem) - 1));
                     int result = LibrarySQLiteDatabase.InsertOrUpdateSiteWithId(siteDetails);
                     // A negative database result is counted as a failure and adds 0 to check.
                     if (result < 0)
@@ -133,7 +133,7 @@ namespace GeoInstallerX.Services.Http
                                             var siteDetails = ReadLoggerNode(subReader);
                                             if (siteDetails is null)
                                             {
-                                                currentItem++;
+                                                Interlocked.Increment(ref currentItem);
                                                 parseFailCount++;
                                                 continue;
                                             };
@@ -308,7 +308,8 @@ namespace GeoInstallerX.Services.Http
                     }
                     return (T)Convert.ChangeType(intValue, typeof(T));
                 case TypeCode.Double:
-                    if (!double.TryParse(elementContent, out double doubleValue))
+                    // The server writes '.' decimals whatever the device's culture.
+                    if (!double.TryParse(elementContent, NumberStyles.Float, CultureInfo.InvariantCulture, out double doubleValue))
                     {
                         doubleValue = .0;
                     }

@@ -131,7 +131,9 @@ namespace GeoInstallerX.Services.Photo
                 }
             }
 
-            _added.Clear();
+            // Imports whose row could not be added stay tracked, so a later Commit adds them and
+            // Revert still deletes their files.
+            _added.IntersectWith(Photos);
             return success;
         }
 
@@ -264,7 +266,7 @@ namespace GeoInstallerX.Services.Photo
                     if (bytes != null)
                         File.WriteAllBytes(photo.PhotoPath, bytes);
                 }
-                else
+                else if (dbDelete)
                 {
                     // When the row was removed but the file remains, the row is inserted again so
                     // the row and its file stay paired.
