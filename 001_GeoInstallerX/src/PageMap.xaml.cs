@@ -553,7 +553,7 @@ namespace GeoInstallerX
         {
             // The main thread reads a copy, since a later refresh may replace or add to the list
             // before this runs.
-            var sites = listOfLocalSites?.ToList();
+            var sites = listOfLocalSites.ToList();
             Device.BeginInvokeOnMainThread(() =>
             {
                 if (zoom)
@@ -562,7 +562,7 @@ namespace GeoInstallerX
                     MapView.ExtendedPins.Clear();
                 }
                 
-                if (sites != null && sites.Count > 0)
+                if (sites.Count > 0)
                 {
                     IList<Pin> currentPins = MapView.Pins;
 
